@@ -96,6 +96,16 @@ namespace ValheimLocalCoop {
             return null;
         }
 
+        /// <summary>Loads slot s's choices from the player's current looks; a missing value keeps its default.</summary>
+        private static void ReadCurrent(int s, Player pl) {
+            if (FieldVal(pl, "m_modelIndex") is int body) _body[s] = body;
+            if (FieldVal(pl, "m_hairItem") is string hair && _hairs.Contains(hair)) _hair[s] = _hairs.IndexOf(hair);
+            if (FieldVal(pl, "m_beardItem") is string beard && _beards.Contains(beard)) _beard[s] = _beards.IndexOf(beard);
+            // The inverse of the skin slider's Lerp from white to the darkest tone, read on red.
+            if (FieldVal(pl, "m_skinColor") is Vector3 skin) _skin[s] = Mathf.Clamp01((1f - skin.x) / (1f - 0.30f));
+            if (FieldVal(pl, "m_hairColor") is Vector3 hc) Color.RGBToHSV(new Color(hc.x, hc.y, hc.z), out _hue[s], out _sat[s], out _val[s]);
+        }
+
         private static void Call(Player p, string m, object arg) {
             if (p == null) return;
             try {

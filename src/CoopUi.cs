@@ -86,7 +86,7 @@ namespace ValheimLocalCoop
             return im;
         }
 
-        public static TextMeshProUGUI MakeText(Transform parent, string s, float size, bool title, TextAlignmentOptions align)
+        public static TextMeshProUGUI MakeText(Transform parent, string s, float size, bool title = false, TextAlignmentOptions align = TextAlignmentOptions.Center)
         {
             var node = VUi.Node("Text", parent);
             var t = node.gameObject.AddComponent<TextMeshProUGUI>();

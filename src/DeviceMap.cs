@@ -5,16 +5,6 @@ namespace ValheimLocalCoop
 {
     // Maps device slots to real physical devices, active slot indexes DeviceMap.Slot: 0 = P1, 1 = P2.
 
-    // One physical device: a pad by deviceId, keyboard/mouse, or none at all (explicit "No device", not a
-    // silent fallback). For pads the name is the enumerated label from Pads.
-    internal struct Dev
-    {
-        public bool Kbm;
-        public bool None;
-        public int Id;
-        public string Name;
-    }
-
 
     // Maps DeviceMap.Slot[] to real physical devices. The pad list is the enumerated one (Pads), identity
     // stays the deviceId. Defaults come from the P1 Device setting: Keyboard & Mouse = P1 KBM, P2 the

@@ -247,7 +247,7 @@ internal static class LocalPlayerManager
         // Drop the costume while Player 2's character still exists.
         if (Players[1] != null) Costume.Clear(Players[1]);
         AppearanceUi.CloseAll();
-        NameEntry.Close(save: false);
+        NameEntry.Close(cancelled: true);
         WorldPriority.Restore();
         SplitLayout.Reset();
         // The character is destroyed through ZNetScene so its network object is removed as well.

@@ -18,7 +18,7 @@ internal static class PointerFix
     // The offset for the keyboard-and-mouse player's viewport, or nothing.
     public static UnityEngine.Vector2 Offset()
     {
-        if (SplitScreenPlugin.WheelMouse.Value != WheelMouseMode.OwnerCentred) return UnityEngine.Vector2.zero;
+        if (SplitScreenPlugin.WheelMouse.Value != WheelMouseMode.PointerFix) return UnityEngine.Vector2.zero;
         if (!LocalPlayerManager.Joined || !SplitLayout.Active) return UnityEngine.Vector2.zero;
         // With an unlocked cursor the real pointer position is used, so no shift is added.
         if (UnityEngine.Cursor.lockState != UnityEngine.CursorLockMode.Locked) return UnityEngine.Vector2.zero;

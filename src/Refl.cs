@@ -78,8 +78,9 @@ namespace ValheimLocalCoop
         /// The nearest declaring type wins, so an override or a hiding method in a derived type
         /// shadows the base one.
         /// </summary>
-        public static MethodInfo Method(Type t, string name, Type[] args = null)
+        public static MethodInfo Method(Type t, string name, params Type[] args)
         {
+            if (args != null && args.Length == 0) args = null;
             for (var cur = t; cur != null; cur = cur.BaseType)
             {
                 var m = DeclaredMethod(cur, name, args);

@@ -87,7 +87,7 @@ namespace ValheimLocalCoop
             if (_useGameFb) BuildViews(); else ApplyCameraRects();
 
             // Player 2's HUD mirror when selected; otherwise Player 1's HUD may be fitted to her half.
-            if (!(SplitScreenPlugin.Player2Hud.Value == HudState.Off && HudMirror.Start()))
+            if (!(SplitScreenPlugin.Player2Hud.Value == P2HudMode.Mirror && HudMirror.Start()))
             {
                 if (SplitScreenPlugin.P1Hud.Value == HudMode.FitToViewport) FitHud();
             }

@@ -125,6 +125,8 @@ namespace ValheimLocalCoop
                 // The spy is left out here and patched only the first time the debug overlay is
                 // turned on. It is patched at most once per session.
                 if (t == typeof(ZInput_Spy)) continue; // activated on demand
+                // Classes without [HarmonyPatch] (UiContext, BuildUiContext) patch themselves at runtime.
+                if (!t.IsDefined(typeof(HarmonyPatch), false)) continue;
                 try { _harmony.CreateClassProcessor(t).Patch(); }
                 catch (Exception e) { Log.LogError("Patch class failed: " + t.Name + " -> " + e.Message); }
             }
@@ -166,7 +168,7 @@ namespace ValheimLocalCoop
                 if (_showDebug)
                 {
                     Diagnostics.Dump();
-                    if (LocalPlayerManager.Joined) SplitCheck.Run(verbose: true);
+                    if (LocalPlayerManager.Joined) SplitCheck.Run(always: true);
                 }
             }
 
