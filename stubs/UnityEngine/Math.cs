@@ -145,7 +145,7 @@ namespace UnityEngine
         public override string ToString()
         {
             var c = CultureInfo.InvariantCulture;
-            return "(x:" + x.ToString("F0", c) + ", y:" + y.ToString("F0", c) + ", width:" + width.ToString("F0", c) + ", height:" + height.ToString("F0", c) + ")";
+            return "(x:" + x.ToString("0.##", c) + ", y:" + y.ToString("0.##", c) + ", width:" + width.ToString("0.##", c) + ", height:" + height.ToString("0.##", c) + ")";
         }
     }
 

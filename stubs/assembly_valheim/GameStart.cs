@@ -233,7 +233,7 @@ public static class GameStart
         mm.m_largeRoot = Img("LargeMap", inner, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1400, 900)).gameObject;
         mm.m_biomeName = Text("Biome", map, new Vector2(0.5f, 0f), new Vector2(0, -20), new Vector2(240, 30));
         mm.m_pinText = Text("Pins", map, new Vector2(0.5f, 0f), new Vector2(0, -50), new Vector2(240, 30));
-        var plates = Stretch("EnemyHud", hudCanvas.transform);
+        var plates = Stretch("EnemyHud", RootCanvas("EnemyHudCanvas", -1).transform);
         var enemyHud = plates.gameObject.AddComponent<EnemyHud>();
         enemyHud.m_hudRoot = plates;
         var plate = Ui("BaseHud", plates, Vector2.zero, Vector2.zero, new Vector2(160, 30));
