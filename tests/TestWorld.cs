@@ -15,14 +15,13 @@ namespace LocalCoopTests
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "localcoop-tests-" + Environment.ProcessId);
         public readonly Host Host = new Host();
 
-        public TestWorld(Action<TestWorld> beforeStart = null)
+        public TestWorld(bool keepCharacters = false)
         {
             Directory.CreateDirectory(Root);
             Directory.SetCurrentDirectory(Root);
-            if (Directory.Exists("characters")) Directory.Delete("characters", true);
+            if (!keepCharacters && Directory.Exists("characters")) Directory.Delete("characters", true);
             if (SplitScreenPlugin.Log != null)
                 foreach (var e in Plugin.Config.Entries) e.BoxedValue = e.DefaultValue;
-            beforeStart?.Invoke(this);
             Host.Start();
         }
 
@@ -34,8 +33,19 @@ namespace LocalCoopTests
 
         public void Dispose()
         {
-            if (LocalPlayerManager.Joined) Host.Run("F10");
+            if (LocalPlayerManager.Joined || DevicePicker.Active || CharacterPicker.Active) Host.Run("F10\nwait 2");
             Host.Stop();
         }
+    }
+}
+
+namespace LocalCoopTests
+{
+    public static class Scripts
+    {
+        /// <summary>F10, the keyboard for Player 1, pad 1 for Player 2: the character picker opens.</summary>
+        public const string PickDevices = "wait 5\nF10\nwait 30\nSpace\nwait 30\npad1:A\nwait 10";
+        /// <summary>Picks devices, then Guest (the last row; with no saved characters it is row 2).</summary>
+        public const string JoinGuest = PickDevices + "\npad1:Down\nwait 3\npad1:A\nwait 10";
     }
 }

@@ -134,6 +134,8 @@ namespace UnityEngine
                 var b = c.transform.position + c.center - Vector3.up * (c.height / 2f);
                 float ox = origin.x - b.x, oz = origin.z - b.z;
                 float a = dir.x * dir.x + dir.z * dir.z, bb = 2 * (ox * dir.x + oz * dir.z), cc = ox * ox + oz * oz - c.radius * c.radius;
+                // A ray that starts inside a collider does not hit it.
+                if (cc <= 0 && origin.y >= b.y && origin.y <= b.y + c.height) continue;
                 float t = float.MaxValue;
                 if (cc <= 0) t = 0;
                 else if (a > 1e-8f) { float disc = bb * bb - 4 * a * cc; if (disc >= 0) t = (-bb - (float)Math.Sqrt(disc)) / (2 * a); }
