@@ -221,6 +221,9 @@ public static class GameStart
         {
             var tab = Img("Tab" + i, hud.m_pieceSelectionWindow.transform, new Vector2(0, 1), new Vector2(100 + i * 200, -90), new Vector2(180, 40));
             Img("Selected", tab.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(184, 44)).gameObject.SetActive(false);
+            int index = i;
+            var button = tab.gameObject.AddComponent<Button>();
+            button.onClick.AddListener(() => hud.SendMessageCategory(index));
             return tab.gameObject;
         }).ToArray();
         hud.m_pieceIconPrefab = CellPrefab("PieceIconPrefab", hud.m_pieceSelectionWindow.transform);

@@ -412,6 +412,8 @@ public class Hud : MonoBehaviour
     }
     public void HidePieceSelection() { m_pieceSelectionWindow.SetActive(false); }
 
+    public void SendMessageCategory(int index) { OnPieceCategoryClicked(index); }
+
     /// <summary>Clicked tab: selects the category of the local player's piece table.</summary>
     private void OnPieceCategoryClicked(int index)
     {
