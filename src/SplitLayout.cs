@@ -80,9 +80,9 @@ namespace ValheimLocalCoop
             Camera mainCam = MainCam;
             // Framebuffer mode needs a main camera and some Player 1 picture, either the game's
             // RawImage or a camera target texture. Otherwise per-camera rects are used.
-            _useGameFb = SplitScreenPlugin.Frame.Value == FrameMode.ScreenRect
+            _useGameFb = SplitScreenPlugin.Frame.Value == FrameMode.GameFramebuffer
                          && mainCam != null && (_gameRaw != null || mainCam.targetTexture != null);
-            if (SplitScreenPlugin.Frame.Value == FrameMode.ScreenRect && !_useGameFb)
+            if (SplitScreenPlugin.Frame.Value == FrameMode.GameFramebuffer && !_useGameFb)
                 SplitScreenPlugin.Log.LogWarning("Game framebuffer not found; falling back to ScreenRect mode.");
             if (_useGameFb) BuildViews(); else ApplyCameraRects();
 

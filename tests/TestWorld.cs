@@ -20,6 +20,7 @@ namespace LocalCoopTests
             Directory.CreateDirectory(Root);
             Directory.SetCurrentDirectory(Root);
             if (!keepCharacters && Directory.Exists("characters")) Directory.Delete("characters", true);
+            UnityEngine.Screen.SetResolution(1920, 1080, true);
             if (SplitScreenPlugin.Log != null)
                 foreach (var e in Plugin.Config.Entries) e.BoxedValue = e.DefaultValue;
             Host.Start();

@@ -312,6 +312,12 @@ namespace UnityEngine
         public Canvas rootCanvas { get { var c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
         public float scaleFactor { get { var s = GetComponent<UI.CanvasScaler>(); return s != null && isRootCanvas ? s.Factor() : 1f; } }
         public static void ForceUpdateCanvases() { }
+        /// <summary>Where a root canvas is drawn, in pixels: its camera's rectangle, or the whole screen.</summary>
+        public Rect PixelRect()
+        {
+            var cam = renderMode == RenderMode.ScreenSpaceCamera ? worldCamera : null;
+            return cam != null ? cam.pixelRect : new Rect(0, 0, Screen.width, Screen.height);
+        }
 
         /// <summary>Active root canvases in drawing order (sorting order, then creation).</summary>
         public static List<Canvas> Roots()

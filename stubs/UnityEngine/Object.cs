@@ -249,7 +249,8 @@ namespace UnityEngine
             if (p != null && GetComponent<Canvas>() == null) return p.rect.size;
             var cv = GetComponent<Canvas>();
             float sf = cv != null ? cv.scaleFactor : 1f;
-            return new Vector2(Screen.width / sf, Screen.height / sf);
+            var px = cv != null ? cv.PixelRect().size : new Vector2(Screen.width, Screen.height);
+            return new Vector2(px.x / sf, px.y / sf);
         }
         public Rect rect
         {
@@ -266,11 +267,7 @@ namespace UnityEngine
         public Rect ScreenRect()
         {
             var cv = GetComponent<Canvas>();
-            if (cv != null && cv.isRootCanvas)
-            {
-                var cam = cv.renderMode == RenderMode.ScreenSpaceCamera ? cv.worldCamera : null;
-                return cam != null && cam.targetTexture == null ? cam.pixelRect : new Rect(0, 0, Screen.width, Screen.height);
-            }
+            if (cv != null && cv.isRootCanvas) return cv.PixelRect();
             var p = parent as RectTransform;
             if (p == null) return new Rect(0, 0, Screen.width, Screen.height);
             var pr = p.ScreenRect();

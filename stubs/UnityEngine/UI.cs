@@ -281,7 +281,8 @@ namespace UnityEngine.UI
         internal float Factor()
         {
             if (uiScaleMode != ScaleMode.ScaleWithScreenSize) return scaleFactor;
-            float lw = (float)Math.Log(Screen.width / referenceResolution.x, 2), lh = (float)Math.Log(Screen.height / referenceResolution.y, 2);
+            var px = GetComponent<Canvas>().PixelRect().size;
+            float lw = (float)Math.Log(px.x / referenceResolution.x, 2), lh = (float)Math.Log(px.y / referenceResolution.y, 2);
             return (float)Math.Pow(2, lw + (lh - lw) * matchWidthOrHeight);
         }
     }

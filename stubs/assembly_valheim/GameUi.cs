@@ -463,6 +463,11 @@ public class Minimap : MonoBehaviour
     private void Awake() { instance = this; m_largeRoot.SetActive(false); }
     public static bool IsOpen() { return instance != null && instance.m_largeRoot.activeSelf; }
     public int ExploredCount() { return m_explored.Count(e => e); }
+    public bool IsExplored(Vector3 p)
+    {
+        int x = Mathf.FloorToInt(p.x / PixelSize) + Size / 2, y = Mathf.FloorToInt(p.z / PixelSize) + Size / 2;
+        return x >= 0 && y >= 0 && x < Size && y < Size && m_explored[y * Size + x];
+    }
 
     private void Update()
     {

@@ -100,8 +100,12 @@ public class ZNet : MonoBehaviour
         public Vector3 m_position;
     }
 
-    /// <summary>The other players on the server who show their position (none here: a single machine).</summary>
-    public void GetOtherPublicPlayers(List<PlayerInfo> playerList) { }
+    /// <summary>The players on the server who show their position: here the one this machine connected with.</summary>
+    public void GetOtherPublicPlayers(List<PlayerInfo> playerList)
+    {
+        var p = Game.instance != null ? Game.instance.m_spawned : null;
+        if (p != null) playerList.Add(new PlayerInfo { m_name = p.GetPlayerName(), m_characterID = p.GetZDOID(), m_publicPosition = true, m_position = p.transform.position });
+    }
 }
 
 public class ZNetScene : MonoBehaviour
