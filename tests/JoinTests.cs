@@ -18,6 +18,9 @@ namespace LocalCoopTests
                 var screen = w.Show();
                 Assert.Contains("SPLIT-SCREEN SETUP", screen);
                 Assert.Contains("Detected: Keyboard & Mouse, Xbox Controller #1, Wireless Controller #2", screen);
+                w.Run("mouse:960,422\nwait 2\nmouse:left\nwait 30");                  // the mouse-help toggle claims no row
+                Assert.False(SplitScreenPlugin.MouseHelpsP2.Value);
+                Assert.Empty(DevicePicker.Picked);
                 w.Run("Space\nwait 30");
                 Assert.Contains("PLAYER 1     <color=#7CFC7C>Keyboard & Mouse", w.Show());
                 w.Run("F10\nwait 2");

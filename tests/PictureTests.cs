@@ -55,8 +55,8 @@ namespace LocalCoopTests
                 w.Run("wait 2");
                 var passes = w.Show().Split('\n').Where(l => l.StartsWith("camera 'SplitScreen_HudMirrorCam' drew canvas 'GUI'")).ToList();
                 Assert.Equal(2, passes.Count);
-                Assert.Contains(passes, l => l.Contains("\"42\" (x:1040"));
-                Assert.Contains(passes, l => l.Contains("\"100\" (x:80"));
+                Assert.Contains(passes, l => l.Contains("\"42\" (x:1080"));
+                Assert.Contains(passes, l => l.Contains("\"100\" (x:120,"));
             }
         }
 

@@ -201,7 +201,7 @@ namespace UnityEngine
         {
             get { var s = _localScale; for (var t = _parent; t != null; t = t._parent) s = new Vector3(s.x * t._localScale.x, s.y * t._localScale.y, s.z * t._localScale.z); return s; }
         }
-        public Vector3 position
+        public virtual Vector3 position
         {
             get { return _parent == null ? _localPosition : _parent.position + _parent.rotation * Scale(_localPosition, _parent.lossyScale); }
             set { _localPosition = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * (value - _parent.position); }
@@ -263,6 +263,26 @@ namespace UnityEngine
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }
+        /// <summary>On a canvas the position is the pivot's place on the screen, in pixels.</summary>
+        public override Vector3 position
+        {
+            get
+            {
+                if (!(parent is RectTransform) && GetComponent<Canvas>() == null) return base.position;
+                var r = ScreenRect();
+                return new Vector3(r.x + pivot.x * r.width, r.y + pivot.y * r.height, 0f);
+            }
+            set
+            {
+                var p = parent as RectTransform;
+                if (p == null) { base.position = value; return; }
+                var cur = position;
+                var pr = p.ScreenRect();
+                float sx = p.rect.width > 0 ? pr.width / p.rect.width : 1f, sy = p.rect.height > 0 ? pr.height / p.rect.height : 1f;
+                anchoredPosition += new Vector2((value.x - cur.x) / sx, (value.y - cur.y) / sy);
+            }
+        }
+
         /// <summary>The rectangle in screen pixels (origin bottom-left), from the root canvas down.</summary>
         public Rect ScreenRect()
         {

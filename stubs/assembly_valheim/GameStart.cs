@@ -22,7 +22,7 @@ public static class GameStart
         var go = new GameObject(name, typeof(RectTransform)) { layer = LayerMask.NameToLayer("UI") };
         var rt = (RectTransform)go.transform;
         if (parent != null) rt.SetParent(parent, false);
-        rt.anchorMin = rt.anchorMax = anchor; rt.anchoredPosition = pos; rt.sizeDelta = size;
+        rt.anchorMin = rt.anchorMax = rt.pivot = anchor; rt.anchoredPosition = pos; rt.sizeDelta = size;
         return rt;
     }
     private static RectTransform Stretch(string name, Transform parent)
@@ -55,15 +55,21 @@ public static class GameStart
         s_scene.Add(go);
         return c;
     }
-    /// <summary>A cell: an icon (child 0), a selection mark (child 1) and an amount text.</summary>
-    private static GameObject CellPrefab(string name, Transform parent)
+    /// <summary>A cell prefab: an icon (child 0), a selection mark (child 1) and an amount text.</summary>
+    private static GameObject CellPrefab(string name)
     {
-        var cell = Img(name, parent, new Vector2(0, 1), Vector2.zero, new Vector2(64, 64));
+        var cell = Img(name, null, new Vector2(0, 1), Vector2.zero, new Vector2(64, 64));
+        Engine.MakePrefab(cell.gameObject);
         Img("icon", cell.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(56, 56));
         Img("selected", cell.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(68, 68)).gameObject.SetActive(false);
         Text("amount", cell.transform, new Vector2(0.5f, 0f), new Vector2(0, 8), new Vector2(64, 20));
-        cell.gameObject.SetActive(false);
         return cell.gameObject;
+    }
+    private static RectTransform UiPrefab(string name, Vector2 size)
+    {
+        var rt = Ui(name, null, Vector2.zero, Vector2.zero, size);
+        Engine.MakePrefab(rt.gameObject);
+        return rt;
     }
 
     private static GameObject Prefab(string name, params System.Type[] components)
@@ -203,7 +209,7 @@ public static class GameStart
         hud.m_hoverName = Text("HoverText", inner, new Vector2(0.5f, 0.5f), new Vector2(60, -40), new Vector2(300, 40));
         var bar = Ui("HotKeyBar", inner, new Vector2(0, 1), new Vector2(360, -60), new Vector2(600, 70));
         var hotkey = bar.gameObject.AddComponent<HotkeyBar>();
-        hotkey.m_elementPrefab = CellPrefab("ElementPrefab", bar);
+        hotkey.m_elementPrefab = CellPrefab("HotkeyElement");
         hud.m_hotKeyBar = hotkey;
         var wheelRoot = Ui("RadialWheel", inner, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(400, 400));
         var wheel = wheelRoot.gameObject.AddComponent<RadialMenu>();
@@ -226,7 +232,7 @@ public static class GameStart
             button.onClick.AddListener(() => hud.SendMessageCategory(index));
             return tab.gameObject;
         }).ToArray();
-        hud.m_pieceIconPrefab = CellPrefab("PieceIconPrefab", hud.m_pieceSelectionWindow.transform);
+        hud.m_pieceIconPrefab = CellPrefab("PieceIcon");
         var loading = Stretch("LoadingBlack", hudCanvas.transform);
         Img("Black", loading, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(4000, 3000)).color = Color.black;
         hud.m_loadingScreen = loading.gameObject.AddComponent<CanvasGroup>();
@@ -239,9 +245,8 @@ public static class GameStart
         var plates = Stretch("EnemyHud", RootCanvas("EnemyHudCanvas", -1).transform);
         var enemyHud = plates.gameObject.AddComponent<EnemyHud>();
         enemyHud.m_hudRoot = plates;
-        var plate = Ui("BaseHud", plates, Vector2.zero, Vector2.zero, new Vector2(160, 30));
+        var plate = UiPrefab("BaseHud", new Vector2(160, 30));
         Text("Name", plate, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(160, 30));
-        plate.gameObject.SetActive(false);
         enemyHud.m_baseHud = plate.gameObject;
 
         // ---- inventory window ----
@@ -253,29 +258,29 @@ public static class GameStart
         var grid = Ui("PlayerGrid", playerPanel.transform, new Vector2(0, 1), new Vector2(20, -60), new Vector2(560, 280));
         var invGrid = grid.gameObject.AddComponent<InventoryGrid>();
         invGrid.m_gridRoot = grid;
-        invGrid.m_elementPrefab = CellPrefab("ElementPrefab", grid);
+        invGrid.m_elementPrefab = CellPrefab("InventoryElement");
         invGrid.m_uiGroup = grid.gameObject.AddComponent<UIGroupHandler>();
-        var crafting = Img("Crafting", invRoot, new Vector2(0, 1), new Vector2(200, -200), new Vector2(380, 400));
+        var crafting = Img("Crafting", invRoot, new Vector2(0, 1), new Vector2(20, -20), new Vector2(300, 400));
         var containerPanel = Img("Container", invRoot, new Vector2(0.5f, 0.5f), new Vector2(0, 200), new Vector2(600, 300));
         var cgrid = Ui("ContainerGrid", containerPanel.transform, new Vector2(0, 1), Vector2.zero, new Vector2(560, 280));
         var containerGrid = cgrid.gameObject.AddComponent<InventoryGrid>();
-        containerGrid.m_gridRoot = cgrid; containerGrid.m_elementPrefab = CellPrefab("ElementPrefab", cgrid);
+        containerGrid.m_gridRoot = cgrid; containerGrid.m_elementPrefab = invGrid.m_elementPrefab;
         containerPanel.gameObject.SetActive(false);
         var gui = invCanvas.gameObject.AddComponent<InventoryGui>();
-        var recipeRoot = Ui("RecipeList", crafting.transform, new Vector2(0, 1), new Vector2(20, -40), new Vector2(340, 300));
-        var recipe = Ui("RecipeElement", recipeRoot, new Vector2(0, 1), Vector2.zero, new Vector2(340, 30));
+        var recipeRoot = Ui("RecipeList", crafting.transform, new Vector2(0, 1), new Vector2(20, -40), new Vector2(260, 300));
+        var recipe = UiPrefab("RecipeElement", new Vector2(340, 30));
+        recipe.anchorMin = recipe.anchorMax = new Vector2(0, 1);
         Text("name", recipe, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(340, 30));
-        recipe.gameObject.SetActive(false);
         var craftButton = Img("CraftButton", crafting.transform, new Vector2(0.5f, 0f), new Vector2(0, 40), new Vector2(200, 50));
         Text("Text", craftButton.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(200, 50), "Craft");
-        var drag = Img("DragItem", invCanvas.transform, Vector2.zero, Vector2.zero, new Vector2(64, 64));
-        drag.gameObject.SetActive(false);
+        var drag = Img("DragItem", null, Vector2.zero, Vector2.zero, new Vector2(64, 64));
+        Engine.MakePrefab(drag.gameObject);
         gui.m_inventoryRoot = invRoot;
         gui.m_player = (RectTransform)playerPanel.transform;
         gui.m_container = (RectTransform)containerPanel.transform;
         gui.m_crafting = (RectTransform)crafting.transform;
         gui.m_craftingPanel = (RectTransform)crafting.transform;
-        gui.m_infoPanel = (RectTransform)Img("Info", invRoot, new Vector2(1, 1), new Vector2(-200, -200), new Vector2(380, 400)).transform;
+        gui.m_infoPanel = (RectTransform)Img("Info", invRoot, new Vector2(1, 1), new Vector2(-20, -20), new Vector2(300, 400)).transform;
         gui.m_playerGrid = invGrid;
         gui.m_containerGrid = containerGrid;
         gui.m_playerName = Text("PlayerName", playerPanel.transform, new Vector2(0.5f, 1f), new Vector2(0, -20), new Vector2(500, 40));

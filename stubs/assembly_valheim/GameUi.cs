@@ -249,7 +249,7 @@ public class InventoryGui : MonoBehaviour
     private void UpdateItemDrag()
     {
         if (m_dragGo == null || UnityEngine.InputSystem.Mouse.current == null) return;
-        ((RectTransform)m_dragGo.transform).anchoredPosition = UnityEngine.InputSystem.Mouse.current.position.ReadValue();
+        m_dragGo.transform.position = UnityEngine.InputSystem.Mouse.current.position.ReadValue();
     }
 
     /// <summary>Fills the recipe list with what the local player can craft.</summary>
@@ -261,6 +261,7 @@ public class InventoryGui : MonoBehaviour
         {
             var go = Instantiate(m_recipeElementPrefab, m_recipeListRoot, false);
             go.SetActive(true);
+            ((RectTransform)go.transform).anchoredPosition = new Vector2(170f, -16f - 32f * m_recipeList.Count);
             go.GetComponentInChildren<TMP_Text>(true).text = Localization.instance.Localize(name);
             m_recipeList.Add(go);
         }
@@ -562,7 +563,7 @@ public class EnemyHud : MonoBehaviour
         {
             if (!kv.Key) { Destroy(kv.Value); m_huds.Remove(kv.Key); continue; }
             var sp = Utils.WorldToScreenPointScaled(cam, kv.Key.transform.position + Vector3.up * 2f);
-            ((RectTransform)kv.Value.transform).anchoredPosition = new Vector2(sp.x, sp.y) / m_hudRoot.GetComponentInParent<Canvas>().rootCanvas.scaleFactor;
+            kv.Value.transform.position = new Vector3(sp.x, sp.y, 0f);
             kv.Value.SetActive(sp.z > 0f);
         }
     }
