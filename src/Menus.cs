@@ -543,7 +543,7 @@ internal static class P2Build
         int pi = DeviceMap.PadIndex(1);
         bool kbm = DeviceMap.IsKbm(1);
         bool held, left, right, up, down, select, cancel, esc;
-        UiInput.Read(1, ref _navNext, ref _navHeld, out held, out left, out right, out up, out down, out select, out cancel, out esc);
+        UiInput.Read(1, ref _navNext, ref _navHeld, out up, out down, out left, out right, out select, out cancel, out esc, out held);
         bool catPrev = false, catNext = false;
         // Pad players switch tabs with the shoulder buttons; keyboard players use Q and E.
         if (!kbm && pi >= 0)

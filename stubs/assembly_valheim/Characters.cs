@@ -310,7 +310,6 @@ public class Player : Humanoid
         if (TakeInputHere())
         {
             for (int i = 1; i <= 8; i++) if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
-            if (ZInput.GetButtonDown("JoyHotbarUse")) UseHotbarItem(Hud.instance != null && Hud.instance.m_hotKeyBar != null ? Hud.instance.m_hotKeyBar.m_selected + 1 : 1);
             if (m_placeMode) UpdateBuildGuiInput();
         }
     }

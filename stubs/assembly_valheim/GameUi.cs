@@ -291,6 +291,7 @@ public class HotkeyBar : MonoBehaviour
         if (player == null || player.IsDead()) return;
         if (ZInput.GetButtonDown("JoyHotbarLeft")) m_selected = Mathf.Max(0, m_selected - 1);
         if (ZInput.GetButtonDown("JoyHotbarRight")) m_selected = Mathf.Min(7, m_selected + 1);
+        if (ZInput.GetButtonDown("JoyHotbarUse")) player.UseHotbarItem(m_selected + 1);
         m_items.Clear();
         for (int x = 0; x < 8; x++) { var it = player.GetInventory().GetItemAt(x, 0); if (it != null) m_items.Add(it); }
         UpdateIcons(player);
