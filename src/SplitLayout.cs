@@ -94,6 +94,7 @@ namespace ValheimLocalCoop
 
             if (SplitScreenPlugin.SeparateInventories.Value) InvClone.Create();
             if (SplitScreenPlugin.PerPlayerNameplates.Value) NameplateCopy.Create();
+            GrassCopy.Create();
             RadialCopy.Create();
             // Per-slot panels are scanned only when no radial copy exists.
             if (!RadialCopy.Active) RadialState.Scan();     // vanilla radial → per-slot panels

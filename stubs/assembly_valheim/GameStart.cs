@@ -168,6 +168,7 @@ public static class GameStart
         var sfxGroup = new AudioMixerGroup("SFX");
         var jump = Prefab("sfx_jump", typeof(AudioSource));
         jump.GetComponent<AudioSource>().outputAudioMixerGroup = sfxGroup;
+        jump.GetComponent<AudioSource>().spatialBlend = 1f;
         jump.AddComponent<ZSFX>().m_clip = AudioClip.Create("jump", 22050, 1, 44100, false);
         scene.m_prefabs.Add(jump);
 
@@ -215,6 +216,8 @@ public static class GameStart
         var wheel = wheelRoot.gameObject.AddComponent<RadialMenu>();
         var wheelParts = Img("WheelParts", wheelRoot, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(400, 400));
         wheel.m_wheel = wheelParts.gameObject;
+        wheelParts.gameObject.AddComponent<RadialWheelPart>();
+        Img("WheelHint", inner, new Vector2(0.5f, 0f), new Vector2(0, 200), new Vector2(200, 30));
         wheel.m_selectedText = Text("WheelSelection", wheelParts.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(300, 40));
         wheel.m_wheel.SetActive(false);
         hud.m_radialMenu = wheel;
@@ -367,6 +370,8 @@ public static class GameStart
         var sounds = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(a => a.isPlaying).ToList();
         res.Add("sounds: " + string.Join(", ", sounds.Select(a => a.name + (a.mute ? " (muted)" : "") + " at " + a.transform.position.ToString("F0"))));
         if (Minimap.instance != null) res.Add("minimap: " + Minimap.instance.Describe());
+        foreach (var r in Object.FindObjectsByType<RadialMenu>(FindObjectsSortMode.None))
+            res.Add("wheel '" + r.name + "': " + (r.IsOpen() ? "open, " + r.m_selectedText.text : "closed") + (r.m_lastPicked != "" ? ", last picked " + r.m_lastPicked : ""));
         return res;
     }
 }

@@ -323,6 +323,9 @@ public class HotkeyBar : MonoBehaviour
     }
 }
 
+/// <summary>A part of the radial wheel (the ring of slices), active while the wheel is open.</summary>
+public class RadialWheelPart : MonoBehaviour { }
+
 /// <summary>The game's radial wheel (G / T, or the pad's wheel button): its parts are inactive until it opens.</summary>
 public class RadialMenu : MonoBehaviour
 {
@@ -350,7 +353,7 @@ public class RadialMenu : MonoBehaviour
         if (!IsOpen()) { if (button) OpenWheel(); return; }
         if (button || ZInput.GetButtonDown("JoyButtonB")) { CloseWheel(); return; }
         Vector2 dir = ZInput.GetJoyRightStick();
-        if (dir.sqrMagnitude < 0.25f)
+        if (dir.sqrMagnitude < 0.25f && ZInput.IsMouseActive())
         {
             var c = new Vector2(Screen.width / 2f, Screen.height / 2f);
             var m = (Vector2)ZInput.GetMousePosition() - c;

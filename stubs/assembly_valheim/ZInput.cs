@@ -35,7 +35,7 @@ public class ZInput
         { "JoyBlock", "<Gamepad>/leftTrigger" }, { "JoyAltPlace", "<Gamepad>/leftShoulder" }, { "JoyRun", "<Gamepad>/leftStickPress" },
         { "JoyCrouch", "<Gamepad>/rightStickPress" }, { "JoyMap", "<Gamepad>/select" }, { "JoyMenu", "<Gamepad>/start" },
         { "JoyHotbarLeft", "<Gamepad>/dpad/left" }, { "JoyHotbarRight", "<Gamepad>/dpad/right" }, { "JoyHotbarUse", "<Gamepad>/dpad/up" },
-        { "JoyBuildMenu", "<Gamepad>/buttonWest" }, { "JoyRadial", "<Gamepad>/leftShoulder" },
+        { "JoyBuildMenu", "<Gamepad>/buttonWest" }, { "JoyRadial", "<Gamepad>/rightStickPress" },
         { "JoyButtonA", "<Gamepad>/buttonSouth" }, { "JoyButtonB", "<Gamepad>/buttonEast" }, { "JoyButtonX", "<Gamepad>/buttonWest" },
         { "JoyButtonY", "<Gamepad>/buttonNorth" }, { "JoyLBumper", "<Gamepad>/leftShoulder" }, { "JoyRBumper", "<Gamepad>/rightShoulder" },
         { "JoyLTrigger", "<Gamepad>/leftTrigger" }, { "JoyRTrigger", "<Gamepad>/rightTrigger" }, { "JoyBack", "<Gamepad>/select" },
