@@ -367,6 +367,8 @@ public static class GameStart
             res.Add("grass '" + c.name + "': distance " + c.m_distance.ToString("F0") + " m around " + c.Center.ToString("F0") + ", " + c.PatchCount + " patches");
         foreach (var e in Object.FindObjectsByType<EnemyHud>(FindObjectsSortMode.None))
             res.Add("nameplates '" + e.name + "': " + string.Join(", ", e.PlateNames()));
+        var fx = Object.FindObjectsByType<TimedDestruction>(FindObjectsSortMode.None);
+        if (fx.Length > 0) res.Add("effects: " + string.Join(", ", fx.Select(e => e.name + " at " + e.transform.position.ToString("F0"))));
         var sounds = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(a => a.isPlaying).ToList();
         res.Add("sounds: " + string.Join(", ", sounds.Select(a => a.name + (a.mute ? " (muted)" : "") + " at " + a.transform.position.ToString("F0"))));
         if (Minimap.instance != null) res.Add("minimap: " + Minimap.instance.Describe());
