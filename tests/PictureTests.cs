@@ -77,6 +77,24 @@ namespace LocalCoopTests
         }
 
         [Fact]
+        public void Player_1s_hud_fits_into_her_half_unless_left_full_screen()
+        {
+            using (var w = new TestWorld())
+            {
+                SplitScreenPlugin.Player2Hud.Value = P2HudMode.Simple;
+                w.Run(Scripts.JoinGuest);
+                Assert.Contains("text \"100\" (x:440, y:120", w.Show());        // the stamina text, centred in the left half
+            }
+            using (var w = new TestWorld())
+            {
+                SplitScreenPlugin.Player2Hud.Value = P2HudMode.Simple;
+                SplitScreenPlugin.P1Hud.Value = HudMode.LeaveFullScreen;
+                w.Run(Scripts.JoinGuest);
+                Assert.Contains("text \"100\" (x:920, y:120", w.Show());
+            }
+        }
+
+        [Fact]
         public void Minimap_explores_around_player_2_and_pins_both_local_players()
         {
             using (var w = new TestWorld())
