@@ -50,11 +50,13 @@ namespace LocalCoopTests
                 Assert.Equal(new Vector3(400f, 0f, 400f), w.P(1).transform.position);
                 Assert.True(Vector3.Distance(w.P(1).transform.position, w.P(2).transform.position) < 3f);
 
-                w.P(2).transform.position = new Vector3(430f, 0f, 430f);
+                w.P(1).transform.position = Vector3.zero;
+                w.P(2).transform.position = new Vector3(12f, 0f, 12f);
                 w.Run("wait 5");
-                w.P(2).transform.position = new Vector3(20f, 0f, 20f);        // Player 2 steps into the other portal's trigger
+                w.P(2).transform.position = new Vector3(20f, 0f, 20f);        // Player 2 alone steps into the portal
                 w.Run("wait 120");
-                Assert.True(Vector3.Distance(w.P(2).transform.position, new Vector3(400f, 0f, 400f)) < 3f);
+                Assert.Contains("Player 2 used a portal/entrance: both players travel together", w.Log);
+                Assert.Equal(new Vector3(400f, 0f, 400f), w.P(1).transform.position);
                 Assert.True(Vector3.Distance(w.P(1).transform.position, w.P(2).transform.position) < 3f);
             }
         }

@@ -89,8 +89,10 @@ namespace LocalCoopTests
                 Assert.Equal("Alva", w.P(2).GetPlayerName());
                 Assert.True(File.Exists(Path.Combine("characters", "alva.character")));
                 w.P(2).GetInventory().RemoveItem("$item_wood", 5);
-                w.Run("F10\nwait 3");
+                w.Run("quit\nwait 3");                                        // leaving the world takes Player 2 out too
                 Assert.Contains("Saved Player 2 character 'Alva'.", w.Log);
+                Assert.Contains("Player 2 left.", w.Log);
+                Assert.False(LocalPlayerManager.Joined);
             }
             using (var w = new TestWorld(keepCharacters: true))
             {

@@ -347,9 +347,10 @@ public static class GameStart
         }
     }
 
-    /// <summary>Leaving the world: the scene's objects and every player are removed.</summary>
+    /// <summary>Leaving the world: the game saves its profile (logout), then the scene's objects and every player are removed.</summary>
     public static void Quit()
     {
+        if (Game.instance != null && Player1 != null) Game.instance.SavePlayerProfile(true);
         foreach (var p in Player.s_players.ToList()) Object.Destroy(p.gameObject);
         foreach (var go in s_scene) if (go) Object.Destroy(go);
         s_scene.Clear();
