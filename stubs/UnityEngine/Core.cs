@@ -57,7 +57,6 @@ namespace UnityEngine
     {
         public static bool GetKeyDown(KeyCode k) { var c = Keyboard.current?.Key(k); return c != null && c.wasPressedThisFrame; }
         public static bool GetKey(KeyCode k) { var c = Keyboard.current?.Key(k); return c != null && c.isPressed; }
-        public static Vector3 mousePosition { get { return Mouse.current == null ? Vector3.zero : (Vector3)Mouse.current.position.ReadValue(); } }
     }
 
     public static class QualitySettings { public static int antiAliasing = 2; }
@@ -67,7 +66,6 @@ namespace UnityEngine
         private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character",
             "piece", "terrain", "static_solid", "vehicle", "character_net", "character_ghost", "character_noenv", "item", "hitbox", "viewblock" };
         public static int NameToLayer(string n) { return Array.IndexOf(Names, n); }
-        public static string LayerToName(int l) { return l >= 0 && l < Names.Length ? Names[l] : ""; }
         public static int GetMask(params string[] names)
         {
             int m = 0;
@@ -210,13 +208,11 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; }
         public bool Create() { _created = true; return true; }
         public void Release() { _created = false; }
-        public bool IsCreated() { return _created; }
     }
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect textureRect { get; private set; }
-        public Rect rect { get { return textureRect; } }
         public static Sprite Create(Texture2D t, Rect r, Vector2 pivot) { return new Sprite { texture = t, textureRect = r, name = t == null ? "" : t.name }; }
     }
     public class Shader : Object
@@ -307,7 +303,6 @@ namespace UnityEngine
         public Camera worldCamera;
         public float planeDistance = 100f;
         public int sortingOrder;
-        public bool overrideSorting;
         public bool isRootCanvas { get { return transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null; } }
         public Canvas rootCanvas { get { var c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
         public float scaleFactor { get { var s = GetComponent<UI.CanvasScaler>(); return s != null && isRootCanvas ? s.Factor() : 1f; } }

@@ -19,15 +19,12 @@ namespace UnityEngine
 
         /// <summary>Where exceptions thrown by scripts are reported (Unity logs them and goes on).</summary>
         public static Action<string> Log = Console.WriteLine;
-        /// <summary>Runs after the scripts' Update, before LateUpdate: the host's hook for game systems.</summary>
-        public static event Action BeforeLateUpdate;
 
         /// <summary>Destroys every object and starts an empty scene.</summary>
         public static void Reset()
         {
             foreach (var go in Roots.ToList()) if (go) DestroyNow(go);
             Roots.Clear(); All.Clear(); _pending.Clear(); _awoken.Clear(); _enabled.Clear(); _started.Clear();
-            BeforeLateUpdate = null;
             Time.Reset();
             Physics.Reset();
             Camera.Rendered.Clear();
@@ -237,7 +234,6 @@ namespace UnityEngine
             Each("FixedUpdate");
             Time.inFixedTimeStep = false;
             Each("Update");
-            BeforeLateUpdate?.Invoke();
             Each("LateUpdate");
             Camera.RenderAll();
             GUI.RunPasses(c => Send(c, "OnGUI"), Live);

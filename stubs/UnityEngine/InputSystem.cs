@@ -104,7 +104,6 @@ namespace UnityEngine.InputSystem
         public KeyControl numpadEnterKey { get { return Key(KeyCode.KeypadEnter); } }
         public KeyControl escapeKey { get { return Key(KeyCode.Escape); } }
         public KeyControl backspaceKey { get { return Key(KeyCode.Backspace); } }
-        public KeyControl tabKey { get { return Key(KeyCode.Tab); } }
         public KeyControl upArrowKey { get { return Key(KeyCode.UpArrow); } }
         public KeyControl downArrowKey { get { return Key(KeyCode.DownArrow); } }
         public KeyControl leftArrowKey { get { return Key(KeyCode.LeftArrow); } }

@@ -109,7 +109,6 @@ namespace UnityEngine.EventSystems
 
         private void OnEnable() { current = this; }
         private void OnDisable() { if (current == this) current = null; }
-        public void SetSelectedGameObject(GameObject go) { currentSelectedGameObject = go; }
 
         internal void Move(Vector2 dir)
         {

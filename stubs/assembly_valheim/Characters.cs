@@ -152,7 +152,6 @@ public class Character : MonoBehaviour
     public float GetHealth() { return m_health; }
     public float GetMaxHealth() { return 100f; }
     public void SetHealth(float h) { m_health = Mathf.Clamp(h, 0f, GetMaxHealth()); if (m_health <= 0f && !m_dead) Die(); }
-    public void Damage(float d) { SetHealth(m_health - d); }
     public Vector3 GetEyePoint() { return transform.position + Vector3.up * 1.6f; }
     public Vector3 GetLookDir() { return m_lookDir; }
     public ZDOID GetZDOID() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None; }

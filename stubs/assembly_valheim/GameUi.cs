@@ -115,7 +115,6 @@ public class InventoryGrid : MonoBehaviour
     private Vector2i m_selected;
 
     public Inventory GetInventory() { return m_inventory; }
-    public Vector2i GetSelected() { return m_selected; }
 
     public void UpdateInventory(Inventory inv, Player player, ItemDrop.ItemData dragItem)
     {
@@ -194,7 +193,6 @@ public class InventoryGui : MonoBehaviour
     private void OnDestroy() { if (m_instance == this) m_instance = null; }
 
     public static bool IsVisible() { return m_instance != null && m_instance.m_animatorOpen; }
-    public bool IsContainerOpen() { return false; }
 
     public void Show()
     {
@@ -542,7 +540,6 @@ public class EnemyHud : MonoBehaviour
 
     private void Awake() { m_instance = this; }
     private void OnDestroy() { if (m_instance == this) m_instance = null; }
-    public int PlateCount() { return m_huds.Count; }
     public IEnumerable<string> PlateNames() { return m_huds.Keys.Where(k => k).Select(k => k.m_name); }
 
     private void Update()

@@ -93,5 +93,4 @@ public class ZInput
     public static bool IsMouseActive() { return !s_gamepadActive; }
     public static bool IsGamepadMouseActive() { return false; }
     public static void ChangeInputLayout(int layout) { s_layout = layout; }
-    public static int GetInputLayout() { return s_layout; }
 }
