@@ -188,7 +188,6 @@ namespace UnityEngine
                     if (f.IsInitOnly && !engine) continue;
                     if (!engine && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                     if (!engine && (typeof(Delegate).IsAssignableFrom(f.FieldType) || f.IsNotSerialized)) continue;
-                    if (typeof(Delegate).IsAssignableFrom(f.FieldType) && f.IsInitOnly) continue;
                     var v = f.GetValue(src);
                     if (v is Events.UnityEventBase) v = Activator.CreateInstance(v.GetType());
                     else v = CopyValue(v, map, engine);
