@@ -149,7 +149,7 @@ internal static class MouseCapturePatch
 {
     private static void Postfix()
     {
-        if (CharacterPicker.Active || NameEntry.Active)
+        if (DevicePicker.Active || CharacterPicker.Active || NameEntry.Active)
         {
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;

@@ -219,6 +219,8 @@ internal static class LocalPlayerManager
         // Player 1.
         if (p != null && p != Players[1])
         {
+            // A new Player 1 (first spawn or respawn) gets his saved costume back.
+            if (p != Players[0]) Costume.LoadFor(p, p.GetPlayerName());
             Players[0] = p;
             Controllers[0] = p.GetComponent<PlayerController>();
         }

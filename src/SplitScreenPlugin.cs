@@ -172,13 +172,14 @@ namespace ValheimLocalCoop
                 }
             }
 
-            // Outside a running world, any device selection still in progress is cancelled and the
-            // second player is removed. Nothing below this point runs until both singletons exist
+            // Outside a running world, any device selection still in progress is cancelled, the
+            // second player is removed and the setup panel and banner are hidden. Nothing below this point runs until both singletons exist
             // again.
             if (Game.instance == null || ZNetScene.instance == null)
             {
                 DevicePicker.Cancel();
                 if (LocalPlayerManager.Joined) LocalPlayerManager.Leave();
+                SetupUi.Update();
                 return;
             }
 

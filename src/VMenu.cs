@@ -528,6 +528,8 @@ namespace ValheimLocalCoop
             }
         }
 
+        // First, so the router's prefixes that answer a read and skip the rest do not hide it.
+        [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.First)]
         static void Prefix(System.Reflection.MethodBase __originalMethod, object[] __args)
         {
             // The patch stays installed all the time; this check keeps it idle while the spy is

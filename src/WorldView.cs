@@ -54,9 +54,9 @@ namespace ValheimLocalCoop
 
             var sp = cam.WorldToScreenPoint(wp);
             // The projection is redone on this camera so the result is normalised to its own pixel
-            // size, whatever the game's helper returned. Max(1) guards against division by zero on
+            // rect, whatever the game's helper returned. Max(1) guards against division by zero on
             // a camera with no pixels yet.
-            float nx = sp.x / Mathf.Max(1f, cam.pixelWidth), ny = sp.y / Mathf.Max(1f, cam.pixelHeight);
+            float nx = (sp.x - cam.pixelRect.x) / Mathf.Max(1f, cam.pixelWidth), ny = (sp.y - cam.pixelRect.y) / Mathf.Max(1f, cam.pixelHeight);
             bool inCam = sp.z > 0 && nx >= 0 && nx <= 1 && ny >= 0 && ny <= 1;
             var vp = SplitLayout.ViewportFor(side);
             // The z component carries the depth only when the point is in front of this camera and

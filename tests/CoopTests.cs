@@ -98,6 +98,7 @@ namespace LocalCoopTests
                 Assert.Contains("camera 'SplitScreen_Preview_P1'", screen);
                 w.Run("mouse:542,724\nwait 1\nmouse:left\nwait 3");            // the hair row's ">"
                 Assert.Equal("Hair4", w.P(1).GetComponent<VisEquipment>().m_hairItem);
+                w.Run("mouse:542,400\nwait 1\nmouse:left\nwait 3");            // the costume row's ">"
                 w.Run("F8\nwait 3\n+LeftShift\nF8\nwait 3\n-LeftShift\nwait 2");
                 Assert.Contains("APPEARANCE  -  PLAYER 2", w.Show());
                 w.Run("+pad1:L3\n+pad1:R3\nwait 3\n-pad1:L3\n-pad1:R3\nwait 3");
@@ -109,6 +110,11 @@ namespace LocalCoopTests
                 w.Run("F10\nwait 3\nF10\nwait 30\nSpace\nwait 30\npad1:A\nwait 10\npad1:Down\nwait 3\npad1:A\nwait 10");
                 Assert.Equal("Alva", w.P(2).GetPlayerName());
                 Assert.Equal(9, Costume.Get(w.P(2)));
+            }
+            using (var w = new TestWorld(keepCharacters: true))
+            {
+                w.Run("wait 2");
+                Assert.Equal(1, Costume.Get(w.P(1)));                         // Player 1's costume is put back when the game starts again
             }
         }
 

@@ -18,6 +18,7 @@ namespace LocalCoopTests
                 var screen = w.Show();
                 Assert.Contains("SPLIT-SCREEN SETUP", screen);
                 Assert.Contains("Detected: Keyboard & Mouse, Xbox Controller #1, Wireless Controller #2", screen);
+                Assert.Contains("cursor None visible=True", screen);
                 w.Run("mouse:960,422\nwait 2\nmouse:left\nwait 30");                  // the mouse-help toggle claims no row
                 Assert.False(SplitScreenPlugin.MouseHelpsP2.Value);
                 Assert.Empty(DevicePicker.Picked);
@@ -93,6 +94,7 @@ namespace LocalCoopTests
                 Assert.Contains("Saved Player 2 character 'Alva'.", w.Log);
                 Assert.Contains("Player 2 left.", w.Log);
                 Assert.False(LocalPlayerManager.Joined);
+                Assert.DoesNotContain("P1: Keyboard & Mouse", w.Show());          // the join banner goes with the world
             }
             using (var w = new TestWorld(keepCharacters: true))
             {

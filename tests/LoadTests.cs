@@ -35,10 +35,11 @@ namespace LocalCoopTests
         {
             using (var w = new TestWorld())
             {
-                w.Run("wait 5\nF9\nwait 2");
+                w.Run(Scripts.JoinGuest + "\nF9\nwait 2\npad1:LX=1\nwait 3");
                 Assert.Contains("SPLITSCREEN DIAGNOSTICS BEGIN", w.Log);
                 Assert.Contains("SPLITSCREEN DIAGNOSTICS END", w.Log);
                 Assert.Contains("[spy] ZInput.GetButtonDown(", w.Log);
+                Assert.Contains("[spy] ZInput.GetJoyLeftStickX() slot=1", w.Log);
                 Assert.Contains("imgui label", w.Show().Split('\n').First(l => l.Contains("SPLITSCREEN DEBUG v1.0.16")));
                 w.Run("F9");
             }

@@ -33,6 +33,7 @@ namespace LocalCoopTests
                 var p2cam = SecondaryCamera.Instance.Cam;
                 Assert.Equal(new Rect(0, 0.5f, 1, 0.5f), SplitLayout.MainCam.rect);
                 Assert.Equal(new Rect(0, 0, 1, 0.5f), p2cam.rect);
+                Assert.Contains("text \"Player 2\" (x:1257.62, y:886.53", w.Show());     // Player 1's name plate for Player 2, in his upper half
                 Assert.Same(SplitLayout.MainCam, Utils.GetMainCamera());
                 LocalPlayerManager.Enter(1);
                 try

@@ -13,6 +13,7 @@ namespace LocalCoopTests
     public sealed class TestWorld : IDisposable
     {
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "localcoop-tests-" + Environment.ProcessId);
+        private static readonly string Costumes = Path.Combine("BepInEx", "config", "dev.example.valheim.localcoop.costumes.txt");
         public readonly Host Host = new Host();
 
         public TestWorld(bool keepCharacters = false)
@@ -20,6 +21,7 @@ namespace LocalCoopTests
             Directory.CreateDirectory(Root);
             Directory.SetCurrentDirectory(Root);
             if (!keepCharacters && Directory.Exists("characters")) Directory.Delete("characters", true);
+            if (!keepCharacters && File.Exists(Costumes)) File.Delete(Costumes);
             UnityEngine.Screen.SetResolution(1920, 1080, true);
             if (SplitScreenPlugin.Log != null)
                 foreach (var e in Plugin.Config.Entries) e.BoxedValue = e.DefaultValue;
