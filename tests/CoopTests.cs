@@ -22,6 +22,9 @@ namespace LocalCoopTests
                 Assert.Contains("Player 2 pulled to Player 1 (rescue key)", w.Log);
                 Assert.Equal(2.2f, Vector3.Distance(w.P(1).transform.position, w.P(2).transform.position), 1);
                 Assert.Equal(2, w.Show().Split('\n').First(l => l.StartsWith("effects:")).Split("vfx_odin_despawn").Length - 1);
+                w.P(1).transform.position = new Vector3(20f, 0f, 20f);        // the repair hid the loading screen; a portal's fade shows it again
+                w.Run("wait 10");
+                Assert.True(Hud.instance.m_loadingScreen.gameObject.activeSelf);
 
                 SplitLayout.MainCam.enabled = false;
                 w.Run("wait 200");

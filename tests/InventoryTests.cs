@@ -47,6 +47,8 @@ namespace LocalCoopTests
                 w.Run("Tab\nwait 5");
                 var screen = w.Show();
                 Assert.Contains("imgui window (x:204, y:337, width:552, height:406) \"PLAYER 1 - BACKPACK\"", screen);
+                w.Run("mouse:254,683\nwait 1\nmouse:right\nwait 3");         // right-click on the first cell: use / equip
+                Assert.True(w.P(1).GetInventory().GetItemAt(0, 0).m_equipped);
                 w.Run("mouse:414,364\nwait 1\nmouse:left\nwait 3");
                 Assert.DoesNotContain("PLAYER 1 - BACKPACK", w.Show());
 
@@ -78,6 +80,8 @@ namespace LocalCoopTests
                 var c = ((RectTransform)slot).ScreenRect().center;
                 w.Run("mouse:" + (int)c.x + "," + (int)c.y + "\nwait 2");
                 Assert.True(slot.GetComponent<SlotHover>().Glow.activeSelf);
+                w.Run("mouse:left\nwait 2\nmouse:400,300\nwait 2");            // a click picks the slot's item up; it follows the pointer
+                Assert.Equal(new Vector3(400f, 300f, 0f), gui1.m_dragGo.transform.position);
 
                 w.Run("pad1:Y\nwait 5\npad1:A\nwait 3\npad1:Right\nwait 3");
                 var gui2 = InvClone.Gui2;

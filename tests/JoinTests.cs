@@ -84,7 +84,9 @@ namespace LocalCoopTests
         {
             using (var w = new TestWorld())
             {
-                w.Run(Scripts.PickDevices + "\npad1:A\nwait 5\ntext:Al\nwait 2\npad1:Start\nwait 2");
+                w.Run(Scripts.PickDevices + "\npad1:A\nwait 5\npad1:Right\nwait 3\npad1:A\nwait 3");
+                Assert.Contains("\"W<color=#FFD966>_</color>\"", w.Show());      // one D-pad press and A type one letter
+                w.Run("pad1:B\nwait 3\ntext:Al\nwait 2\npad1:Start\nwait 2");
                 Assert.Contains("A name needs 3 to 15 letters or numbers.", w.Show());
                 w.Run("text:va\nwait 2\npad1:Start\nwait 10");
                 Assert.Equal("Alva", w.P(2).GetPlayerName());

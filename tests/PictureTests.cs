@@ -17,6 +17,7 @@ namespace LocalCoopTests
                 Assert.Contains("image P1View<GameViewRT> (x:0, y:0, width:960, height:1080)", screen);
                 Assert.Contains("image P2View<SplitScreen_P2_RT> (x:960, y:0, width:960, height:1080)", screen);
                 Assert.DoesNotContain("Game framebuffer not found", w.Log);
+                Assert.True(screen.IndexOf("canvas 'SplitScreen_Views'") < screen.IndexOf("canvas 'SplitScreen_HudViews'"));   // the game's UI draws over the views
                 w.Run("screen 1280 720\nwait 3");
                 Assert.Contains("image P2View<SplitScreen_P2_RT> (x:640, y:0, width:640, height:720)", w.Show());
             }
@@ -102,10 +103,13 @@ namespace LocalCoopTests
             {
                 w.Run(Scripts.JoinGuest);
                 var far = new Vector3(100f, 0f, 60f);
+                var other = new Vector3(-60f, 0f, -40f);
                 Assert.False(Minimap.instance.IsExplored(far));
                 w.P(2).transform.position = far;
+                w.P(1).transform.position = other;
                 w.Run("wait 30");
                 Assert.True(Minimap.instance.IsExplored(far));
+                Assert.True(Minimap.instance.IsExplored(other));
                 var pins = new System.Collections.Generic.List<ZNet.PlayerInfo>();
                 ZNet.instance.GetOtherPublicPlayers(pins);
                 Assert.Equal(new[] { "Ragnar", "Player 2" }, pins.Select(p => p.m_name));

@@ -33,7 +33,7 @@ namespace LocalCoopTests
                 SplitScreenPlugin.WheelMouse.Value = WheelMouseMode.Off;
                 Assert.Equal(960f, ZInput.GetMousePosition().x);
                 SplitScreenPlugin.WheelMouse.Value = WheelMouseMode.VirtualStick;
-                w.Run("G\nwait 2\nmouse:1010,540\nwait 3");
+                w.Run("mouse:860,540\nwait 2\nG\nwait 2\nmouse:910,540\nwait 3");  // the pointer stays left of the centre and moves right
                 Assert.Contains("wheel 'RadialWheel': open, Emote: sit", w.Show());
             }
         }
@@ -88,7 +88,11 @@ namespace LocalCoopTests
                 var near = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.m_prefabName == null && v.GetComponent<Player>() == null
                     && Vector3.Distance(v.transform.position, far) < 64f);
                 Assert.NotEmpty(near);
-                Assert.Contains("zones: 15 loaded", w.Show());
+                Assert.Contains("zones: 35 loaded", w.Show());
+                int objects = ZNetScene.instance.InstanceCount;
+                SplitScreenPlugin.Player2AreaReduction.Value = 1;
+                w.Run("wait 3");
+                Assert.True(ZNetScene.instance.InstanceCount < objects);
             }
         }
 

@@ -18,7 +18,6 @@ namespace UnityEngine
         public static float fixedTime { get; private set; }
         public static float fixedDeltaTime = 1f / 60f;
         public static bool inFixedTimeStep { get; internal set; }
-        internal static void Reset() { frameCount = 0; time = unscaledTime = fixedTime = 0; deltaTime = unscaledDeltaTime = 0; }
         internal static void Advance()
         {
             frameCount++;
@@ -97,7 +96,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity, angularVelocity;
-        public bool isKinematic, useGravity = true;
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
     }
@@ -107,7 +105,6 @@ namespace UnityEngine
         /// <summary>The layer of the flat ground that covers the world at y = 0.</summary>
         public static int GroundLayer { get { return LayerMask.NameToLayer("terrain"); } }
         private static readonly HashSet<(BoxCollider, Collider)> _inside = new HashSet<(BoxCollider, Collider)>();
-        internal static void Reset() { _inside.Clear(); }
         public static void SyncTransforms() { }
 
         private static IEnumerable<CapsuleCollider> Capsules(int mask)

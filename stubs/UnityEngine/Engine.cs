@@ -20,16 +20,6 @@ namespace UnityEngine
         /// <summary>Where exceptions thrown by scripts are reported (Unity logs them and goes on).</summary>
         public static Action<string> Log = Console.WriteLine;
 
-        /// <summary>Destroys every object and starts an empty scene.</summary>
-        public static void Reset()
-        {
-            foreach (var go in Roots.ToList()) if (go) DestroyNow(go);
-            Roots.Clear(); All.Clear(); _pending.Clear(); _awoken.Clear(); _enabled.Clear(); _started.Clear();
-            Time.Reset();
-            Physics.Reset();
-            Camera.Rendered.Clear();
-        }
-
         internal static IEnumerable<Component> AllComponents()
         {
             return All.Where(c => !c._destroyed && !IsPrefab(c._go)).ToList();
@@ -109,10 +99,6 @@ namespace UnityEngine
             else if (o is Component comp)
             {
                 if (comp is Transform) throw new InvalidOperationException("Can't destroy Transform component of '" + comp.name + "'.");
-                foreach (var other in comp._go._components.Where(x => x != comp && !x._destroyed))
-                    foreach (RequireComponent rc in other.GetType().GetCustomAttributes(typeof(RequireComponent), true))
-                        if (rc.Type.IsInstanceOfType(comp) && comp._go._components.Count(x => !x._destroyed && rc.Type.IsInstanceOfType(x)) == 1)
-                            throw new InvalidOperationException("Can't remove " + comp.GetType().Name + " because " + other.GetType().Name + " depends on it");
                 Teardown(comp);
                 comp._go._components.Remove(comp);
             }
@@ -237,8 +223,8 @@ namespace UnityEngine
             Camera.RenderAll();
             GUI.RunPasses(c => Send(c, "OnGUI"), Live);
             Physics.FireTriggers();
-            foreach (var o in _pending.ToList()) DestroyNow(o);
-            _pending.Clear();
+            // Objects destroyed while others are torn down (in OnDestroy) go in the same pass.
+            for (var now = _pending.ToList(); now.Count > 0; now = _pending.ToList()) { _pending.Clear(); foreach (var o in now) DestroyNow(o); }
         }
 
         private static List<MonoBehaviour> Live()

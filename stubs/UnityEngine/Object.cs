@@ -12,8 +12,6 @@ namespace UnityEngine
     public enum FindObjectsInactive { Exclude, Include }
 
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class RequireComponent : Attribute { public Type Type; public RequireComponent(Type t) { Type = t; } }
 
     public class Object
     {

@@ -103,6 +103,7 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get; private set; }
         public BaseInputModule currentInputModule { get { return GetComponent<BaseInputModule>(); } }
         public GameObject currentSelectedGameObject { get; private set; }
+        public void SetSelectedGameObject(GameObject go) { currentSelectedGameObject = go; }
         private readonly List<GameObject> _hovered = new List<GameObject>();
         private GameObject _press, _drag;
         private Vector2 _lastPos;
@@ -114,7 +115,8 @@ namespace UnityEngine.EventSystems
         {
             var all = Object.FindObjectsByType<UI.Selectable>(FindObjectsSortMode.None).Where(s => s.interactable && !Canvas.Hidden(s.transform)).ToList();
             var cur = currentSelectedGameObject != null ? currentSelectedGameObject.GetComponent<UI.Selectable>() : null;
-            if (cur == null || !cur.isActiveAndEnabled) { currentSelectedGameObject = all.FirstOrDefault()?.gameObject; return; }
+            // Nothing selected: nothing to move from. A selectable with navigation None stays put.
+            if (cur == null || !cur.isActiveAndEnabled || cur.navigation.mode == UI.Navigation.Mode.None) return;
             var from = ((RectTransform)cur.transform).ScreenRect().center;
             var next = all.Where(s => s != cur).Select(s => (s, d: ((RectTransform)s.transform).ScreenRect().center - from))
                 .Where(x => x.d.x * dir.x + x.d.y * dir.y > 0.1f).OrderBy(x => x.d.sqrMagnitude).Select(x => x.s).FirstOrDefault();
@@ -221,7 +223,7 @@ namespace UnityEngine.UI
             get { return new ColorBlock { normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f), pressedColor = new Color(0.78f, 0.78f, 0.78f), selectedColor = new Color(0.96f, 0.96f, 0.96f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f), colorMultiplier = 1f, fadeDuration = 0.1f }; }
         }
     }
-    public struct SpriteState { public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite; }
+    public struct SpriteState { }
     public struct Navigation
     {
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
@@ -377,11 +379,13 @@ namespace UnityEngine
         {
             Record("button", r, text);
             var e = Event.current;
-            if (e != null && e.type == EventType.MouseDown && Abs(r).Contains(e.mousePosition)) { e.Use(); return true; }
+            if (e != null && e.type == EventType.MouseDown && r.Contains(e.mousePosition)) { e.Use(); return true; }
             return false;
         }
-        public static void BeginGroup(Rect r) { _groups.Push(Offset + new Vector2(r.x, r.y)); }
-        public static void EndGroup() { if (_groups.Count > 0) _groups.Pop(); }
+        /// <summary>Inside a group or window, drawing is offset by its corner and the event's mouse position is relative to it.</summary>
+        public static void BeginGroup(Rect r) { var at = Offset; _groups.Push(at + new Vector2(r.x, r.y)); MoveMouse(Offset - at); }
+        public static void EndGroup() { if (_groups.Count == 0) return; var at = Offset; _groups.Pop(); MoveMouse(Offset - at); }
+        private static void MoveMouse(Vector2 by) { if (Event.current != null) Event.current.mousePosition -= by; }
         public static Rect Window(int id, Rect r, WindowFunction f, string title)
         {
             Record("window", r, title);

@@ -347,7 +347,11 @@ public class Player : Humanoid
     private void LateUpdate()
     {
         if (m_localPlayer != this) return;
-        if (Hud.instance != null && Hud.instance.m_loadingScreen != null) Hud.instance.m_loadingScreen.alpha = IsTeleporting() ? 1f : 0f;
+        var ls = Hud.instance != null ? Hud.instance.m_loadingScreen : null;
+        if (ls == null) return;
+        // The black screen fades in (and is shown) while teleporting, and out again after.
+        ls.alpha = IsTeleporting() ? 1f : 0f;
+        if (IsTeleporting()) ls.gameObject.SetActive(true);
     }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)

@@ -198,7 +198,7 @@ public static class GameStart
         raw.texture = rt; raw.raycastTarget = false;
 
         // ---- HUD ----
-        var hudCanvas = RootCanvas("GUI", 0);
+        var hudCanvas = RootCanvas("GUI", 100);
         var hudRoot = Stretch("hud", hudCanvas.transform);
         var hudGo = hudRoot.gameObject;
         var inner = Stretch("hudroot", hudRoot);
@@ -217,7 +217,7 @@ public static class GameStart
         var wheelParts = Img("WheelParts", wheelRoot, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(400, 400));
         wheel.m_wheel = wheelParts.gameObject;
         wheelParts.gameObject.AddComponent<RadialWheelPart>();
-        Img("WheelHint", inner, new Vector2(0.5f, 0f), new Vector2(0, 200), new Vector2(200, 30));
+        wheel.m_hint = Img("WheelHint", inner, new Vector2(0.5f, 0f), new Vector2(0, 200), new Vector2(200, 30)).gameObject;
         wheel.m_selectedText = Text("WheelSelection", wheelParts.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(300, 40));
         wheel.m_wheel.SetActive(false);
         hud.m_radialMenu = wheel;
@@ -245,7 +245,7 @@ public static class GameStart
         mm.m_largeRoot = Img("LargeMap", inner, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1400, 900)).gameObject;
         mm.m_biomeName = Text("Biome", map, new Vector2(0.5f, 0f), new Vector2(0, -20), new Vector2(240, 30));
         mm.m_pinText = Text("Pins", map, new Vector2(0.5f, 0f), new Vector2(0, -50), new Vector2(240, 30));
-        var plates = Stretch("EnemyHud", RootCanvas("EnemyHudCanvas", -1).transform);
+        var plates = Stretch("EnemyHud", RootCanvas("EnemyHudCanvas", 99).transform);
         var enemyHud = plates.gameObject.AddComponent<EnemyHud>();
         enemyHud.m_hudRoot = plates;
         var plate = UiPrefab("BaseHud", new Vector2(160, 30));
@@ -253,7 +253,7 @@ public static class GameStart
         enemyHud.m_baseHud = plate.gameObject;
 
         // ---- inventory window ----
-        var invCanvas = RootCanvas("InventoryGui", 10);
+        var invCanvas = RootCanvas("InventoryGui", 110);
         var invRoot = Ui("root", invCanvas.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1200, 800));
         var panels = Ui("Panels", invRoot, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1200, 800));
         panels.gameObject.AddComponent<VerticalLayoutGroup>();
@@ -294,7 +294,7 @@ public static class GameStart
         gui.m_dragItemPrefab = drag.gameObject;
 
         // ---- menu ----
-        var menuCanvas = RootCanvas("Menu", 20);
+        var menuCanvas = RootCanvas("Menu", 120);
         var menu = menuCanvas.gameObject.AddComponent<Menu>();
         menu.m_root = Img("MenuRoot", menuCanvas.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(500, 400)).gameObject;
         Text("Title", menu.m_root.transform, new Vector2(0.5f, 1f), new Vector2(0, -40), new Vector2(400, 50), "MENU");
@@ -363,7 +363,7 @@ public static class GameStart
         foreach (var p in Player.s_players.Where(p => p))
             res.Add("player '" + p.GetPlayerName() + "' at " + p.transform.position.ToString("F1") + " health " + p.GetHealth().ToString("F0")
                 + (p.IsDead() ? " DEAD" : "") + (p.IsTeleporting() ? " teleporting" : "") + (p == Player.m_localPlayer ? " (local)" : ""));
-        if (ZoneSystem.instance != null) res.Add("zones: " + ZoneSystem.instance.ZoneCount + " loaded; objects: " + (ZNetScene.instance != null ? ZNetScene.instance.InstanceCount : 0) + " created of " + (ZDOMan.instance != null ? ZDOMan.instance.Count : 0));
+        if (ZoneSystem.instance != null) res.Add("zones: " + ZoneSystem.instance.ZoneCount + " loaded; objects: " + (ZNetScene.instance != null ? ZNetScene.instance.InstanceCount : 0) + " created of " + (ZDOMan.instance != null ? ZDOMan.instance.Count + ", " + ZDOMan.instance.m_released + " handed to this machine" : "0"));
         foreach (var c in Object.FindObjectsByType<ClutterSystem>(FindObjectsSortMode.None))
             res.Add("grass '" + c.name + "': distance " + c.m_distance.ToString("F0") + " m around " + c.Center.ToString("F0") + ", " + c.PatchCount + " patches");
         foreach (var e in Object.FindObjectsByType<EnemyHud>(FindObjectsSortMode.None))

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 public class Localization
@@ -161,6 +162,12 @@ public class InventoryGrid : MonoBehaviour
         return m_uiGroup != null && m_uiGroup.IsActive() ? m_elements.FirstOrDefault(e => e.m_pos.x == m_selected.x && e.m_pos.y == m_selected.y) : null;
     }
 
+    /// <summary>The element a UI raycast hit (the cell or one of its parts), or null.</summary>
+    public Element GetElement(GameObject hit)
+    {
+        return hit == null ? null : m_elements.FirstOrDefault(e => hit.transform.IsChildOf(e.m_go.transform));
+    }
+
     /// <summary>The D-pad moves the selected cell while this grid's group is active.</summary>
     private void Update()
     {
@@ -218,16 +225,17 @@ public class InventoryGui : MonoBehaviour
             if (toggle || ZInput.GetButtonDown("JoyButtonB") || player.IsDead()) { Hide(); return; }
             m_playerName.text = player.GetPlayerName();
             m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
-            if (ZInput.GetButtonDown("JoyButtonA")) OnSelectedItem();
+            var mouse = UnityEngine.InputSystem.Mouse.current;
+            if (ZInput.GetButtonDown("JoyButtonA")) OnSelectedItem(m_playerGrid.GetGamepadSelectedElement());
+            else if (mouse != null && mouse.leftButton.wasPressedThisFrame) OnSelectedItem(m_playerGrid.GetElement(EventSystem.RaycastTop(mouse.position.ReadValue())));
             UpdateItemDrag();
         }
         else if (toggle && !player.IsDead() && !Menu.IsVisible()) Show();
     }
 
-    /// <summary>A: picks up the selected item to drag, or puts the dragged one down there.</summary>
-    private void OnSelectedItem()
+    /// <summary>A, or a left click on a slot: picks up the item there to drag, or puts the dragged one down there.</summary>
+    private void OnSelectedItem(InventoryGrid.Element e)
     {
-        var e = m_playerGrid.GetGamepadSelectedElement();
         var inv = Player.m_localPlayer.GetInventory();
         if (e == null) return;
         if (m_dragItem == null)
@@ -324,23 +332,23 @@ public class HotkeyBar : MonoBehaviour
 /// <summary>A part of the radial wheel (the ring of slices), active while the wheel is open.</summary>
 public class RadialWheelPart : MonoBehaviour { }
 
-/// <summary>The game's radial wheel (G / T, or the pad's wheel button): its parts are inactive until it opens.</summary>
+/// <summary>The game's radial wheel (G / T, or the pad's wheel button): its parts and its hint are inactive until it opens.</summary>
 public class RadialMenu : MonoBehaviour
 {
     public static RadialMenu instance;
-    public GameObject m_wheel;
+    public GameObject m_wheel, m_hint;
     public TMP_Text m_selectedText;
     public string[] m_slices = { "Emote: wave", "Emote: sit", "Emote: cheer", "Emote: point" };
     private int m_selectedSlice = -1;
 
-    private void Awake() { instance = this; m_wheel.SetActive(false); }
+    private void Awake() { instance = this; m_wheel.SetActive(false); m_hint.SetActive(false); }
     public bool IsOpen() { return m_wheel.activeSelf; }
-    public void OpenWheel() { m_wheel.SetActive(true); m_selectedSlice = -1; }
+    public void OpenWheel() { m_wheel.SetActive(true); m_hint.SetActive(true); m_selectedSlice = -1; }
     public string m_lastPicked = "";
     public void CloseWheel()
     {
         if (m_selectedSlice >= 0) m_lastPicked = m_slices[m_selectedSlice];
-        m_wheel.SetActive(false);
+        m_wheel.SetActive(false); m_hint.SetActive(false);
     }
 
     /// <summary>Run by Hud.Update for the local player: opens on the wheel buttons, picks a slice by mouse or stick.</summary>
@@ -411,7 +419,12 @@ public class Hud : MonoBehaviour
     public void TogglePieceSelection()
     {
         if (m_pieceSelectionWindow.activeSelf) HidePieceSelection();
-        else { m_buildHud.SetActive(true); m_pieceSelectionWindow.SetActive(true); }
+        else
+        {
+            m_buildHud.SetActive(true); m_pieceSelectionWindow.SetActive(true);
+            // The first category tab is selected, so menu navigation has a place to start.
+            if (EventSystem.current != null && m_pieceCategoryTabs.Length > 0) EventSystem.current.SetSelectedGameObject(m_pieceCategoryTabs[0]);
+        }
     }
     public void HidePieceSelection() { m_pieceSelectionWindow.SetActive(false); }
 
@@ -461,7 +474,6 @@ public class Minimap : MonoBehaviour
     public TMP_Text m_biomeName, m_pinText;
     private bool[] m_explored = new bool[Size * Size];
     private readonly List<string> m_pins = new List<string>();
-    private float m_exploreTimer;
 
     private void Awake() { instance = this; m_largeRoot.SetActive(false); }
     public static bool IsOpen() { return instance != null && instance.m_largeRoot.activeSelf; }
@@ -483,11 +495,9 @@ public class Minimap : MonoBehaviour
         UpdateBiome(p);
     }
 
+    /// <summary>Explores the cells around the player, on every call.</summary>
     private void UpdateExplore(float dt, Player player)
     {
-        m_exploreTimer += dt;
-        if (m_exploreTimer < 0.2f) return;
-        m_exploreTimer = 0f;
         var pos = player.transform.position;
         int cx = Mathf.FloorToInt(pos.x / PixelSize) + Size / 2, cy = Mathf.FloorToInt(pos.z / PixelSize) + Size / 2;
         for (int y = cy - 2; y <= cy + 2; y++)

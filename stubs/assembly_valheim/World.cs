@@ -26,6 +26,7 @@ public class ZDO
     public ZDOID m_uid;
     public Vector3 m_position;
     public string m_prefab;
+    public long m_owner;
     private readonly Dictionary<string, string> m_strings = new Dictionary<string, string>();
     public void Set(string key, string value) { m_strings[key] = value; }
     public string GetString(string key, string defaultValue = "") { return m_strings.TryGetValue(key, out var v) ? v : defaultValue; }
@@ -35,6 +36,7 @@ public class ZDO
 public class ZDOMan
 {
     public static ZDOMan instance { get; private set; }
+    public long m_sessionID = 1;
     private uint m_nextId = 1;
     private readonly List<ZDO> m_objects = new List<ZDO>();
     public ZDOMan() { instance = this; }
@@ -42,7 +44,7 @@ public class ZDOMan
 
     public ZDO CreateNewZDO(Vector3 pos, string prefab)
     {
-        var z = new ZDO { m_uid = new ZDOID(1, m_nextId++), m_position = pos, m_prefab = prefab };
+        var z = new ZDO { m_uid = new ZDOID(m_sessionID, m_nextId++), m_position = pos, m_prefab = prefab };
         m_objects.Add(z);
         return z;
     }
@@ -61,12 +63,14 @@ public class ZDOMan
         }
     }
 
-    /// <summary>Forgets the count of objects released around a position (a network hand-over in the real game).</summary>
+    /// <summary>Hands the objects in the active area around a position that nobody owns to the peer `uid`
+    /// (a network hand-over in the real game); m_released counts them.</summary>
     public int m_released;
     public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
     {
-        var sector = ZoneSystem.GetZone(refPosition);
-        m_released = m_objects.Count(z => Math.Abs(z.GetSector().x - sector.x) <= 1 && Math.Abs(z.GetSector().y - sector.y) <= 1);
+        var near = new List<ZDO>();
+        FindSectorObjects(ZoneSystem.GetZone(refPosition), ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 1, 0, near);
+        foreach (var z in near.Where(z => z.m_owner == 0)) { z.m_owner = uid; m_released++; }
     }
 }
 
@@ -91,6 +95,8 @@ public class ZNet : MonoBehaviour
     private void OnDestroy() { if (instance == this) { instance = null; ZDOMan.Clear(); } }
     public void SetReferencePosition(Vector3 pos) { m_referencePosition = pos; }
     public Vector3 GetReferencePosition() { return m_referencePosition; }
+    /// <summary>Each frame the objects around the reference position are handed to this machine.</summary>
+    private void Update() { if (ZDOMan.instance != null) ZDOMan.instance.ReleaseNearbyZDOS(m_referencePosition, ZDOMan.instance.m_sessionID); }
 
     public struct PlayerInfo
     {
@@ -114,7 +120,12 @@ public class ZNetScene : MonoBehaviour
     public List<GameObject> m_prefabs = new List<GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     private void Awake() { instance = this; }
-    private void OnDestroy() { if (instance == this) instance = null; }
+    /// <summary>The objects it created go with the world.</summary>
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+        foreach (var nv in m_instances.Values) if (nv) UnityEngine.Object.Destroy(nv.gameObject);
+    }
     public GameObject GetPrefab(string name) { return m_prefabs.FirstOrDefault(p => p.name == name); }
     public int InstanceCount { get { return m_instances.Count(kv => kv.Value); } }
 
@@ -130,9 +141,9 @@ public class ZNetScene : MonoBehaviour
     /// <summary>Creates the objects of the sectors around the reference position and removes those out of range.</summary>
     private void CreateDestroyObjects()
     {
-        if (ZNet.instance == null || ZDOMan.instance == null) return;
+        if (ZNet.instance == null || ZDOMan.instance == null || ZoneSystem.instance == null) return;
         var near = new List<ZDO>();
-        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(ZNet.instance.GetReferencePosition()), 1, 0, near);
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(ZNet.instance.GetReferencePosition()), ZoneSystem.instance.m_activeArea, 0, near);
         foreach (var z in near)
         {
             if (m_instances.TryGetValue(z, out var have) && have) continue;
@@ -153,7 +164,7 @@ public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance { get; private set; }
     public const float ZoneSize = 64f;
-    public int m_activeArea = 1;
+    public int m_activeArea = 2;
     private readonly HashSet<Vector2i> m_zones = new HashSet<Vector2i>();
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }

@@ -19,7 +19,6 @@ public class ZInput
     public static ZInput instance { get { return m_instance ?? (m_instance = new ZInput()); } }
     private readonly Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>();
     private static bool s_gamepadActive;
-    private static int s_layout;
 
     private static readonly string[,] Bindings =
     {
@@ -92,5 +91,5 @@ public class ZInput
     public static bool IsExclusiveGamepadActive() { return s_gamepadActive && Gamepad.all.Count > 0; }
     public static bool IsMouseActive() { return !s_gamepadActive; }
     public static bool IsGamepadMouseActive() { return false; }
-    public static void ChangeInputLayout(int layout) { s_layout = layout; }
+    public static void ChangeInputLayout(int layout) { }
 }
