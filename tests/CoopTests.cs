@@ -135,11 +135,10 @@ namespace LocalCoopTests
                 Assert.Contains("Saved Player 2 character 'Bodil'.", w.Log);
                 var saved = new PlayerProfile("bodil");
                 saved.Load();
-                Assert.Contains('1', saved.GetMapData());
-                int saves = w.Log.Split('\n').Count(l => l.Contains("Saved Player 2 character 'Bodil'."));
+                Assert.Equal('1', saved.GetMapData()[35 * Minimap.Size + 38]);     // the map cell of (100, 0, 60), where Player 2 went
                 w.P(2).SetHealth(0f);
                 w.Run("wait 2");
-                saves = w.Log.Split('\n').Count(l => l.Contains("Saved Player 2 character 'Bodil'."));
+                int saves = w.Log.Split('\n').Count(l => l.Contains("Saved Player 2 character 'Bodil'."));
                 w.Run("save\nwait 2");
                 Assert.Equal(saves, w.Log.Split('\n').Count(l => l.Contains("Saved Player 2 character 'Bodil'.")));
             }

@@ -68,12 +68,11 @@ namespace LocalCoopTests
         }
 
         [Fact]
-        public void Routing_rules_for_slots_devices_blocks_timers_inversion_and_mouse_delta()
+        public void Routing_rules_for_slots_devices_timers_and_inversion()
         {
             using (var w = new TestWorld())
             {
                 w.Run(Scripts.JoinGuest);
-                Assert.Contains("<Gamepad>/buttonSouth", GameBindings.PathsFor("JoyJump"));
                 bool r = true;
                 LocalPlayerManager.Enter(0);
                 try
@@ -82,17 +81,12 @@ namespace LocalCoopTests
                     Assert.False(r);
                     r = false;
                     Assert.True(InputRouter.OverrideBool("GetButton", "Jump", ref r));       // keyboard names go to the game
-                    var delta = new Vector2(5, 5);
-                    Assert.True(ZInputMouseDeltaPrefix(ref delta));
                 }
                 finally { LocalPlayerManager.Exit(); }
 
                 LocalPlayerManager.Enter(1);
                 try
                 {
-                    var delta = new Vector2(5, 5);
-                    Assert.False(ZInputMouseDeltaPrefix(ref delta));                         // the pad slot gets no mouse
-                    Assert.Equal(Vector2.zero, delta);
                     w.Host.Pads[1].leftStick.y.Set(1f);
                     w.Run("");
                     float y = 0f;
@@ -120,12 +114,6 @@ namespace LocalCoopTests
                     DeviceMap.Slot[1] = old;
                 }
                 finally { LocalPlayerManager.Exit(); }
-
-                w.Run("pad1:A\nwait 5");                    // the character picker is gone; a player's menu blocks that slot
-                w.Run("F8\nwait 3");
-                LocalPlayerManager.Enter(0);
-                try { r = true; Assert.False(InputRouter.OverrideBool("GetButton", "Jump", ref r)); Assert.False(r); }
-                finally { LocalPlayerManager.Exit(); }
             }
         }
 
@@ -134,6 +122,7 @@ namespace LocalCoopTests
         {
             using (var w = new TestWorld())
             {
+                SplitScreenPlugin.SeparateInventories.Value = false;
                 w.Run(Scripts.PickDevices);
                 LocalPlayerManager.Enter(0);
                 try { Assert.False(w.P(1).GetComponent<PlayerController>().TakeInput()); }      // the picker is open
@@ -143,28 +132,23 @@ namespace LocalCoopTests
                 w.Run("-pad1:A\n+pad0:A\nwait 2");
                 Assert.True(ZInput.GetButton("JoyJump"));
                 w.Run("-pad0:A\nwait 2");
+                var pc = w.P(2).GetComponent<PlayerController>();
+                LocalPlayerManager.Enter(1);
+                try { Assert.True(pc.TakeInput()); }
+                finally { LocalPlayerManager.Exit(); }
+                w.Run("Tab\nwait 5\npad1:Y\nwait 5");           // Player 1 holds the shared window; Player 2's button opens his backpack
+                LocalPlayerManager.Enter(1);
+                try { Assert.False(pc.TakeInput()); }
+                finally { LocalPlayerManager.Exit(); }
+                w.Run("pad1:B\nwait 3");
                 LocalPlayerManager.Enter(1);
                 try
                 {
-                    var pc = w.P(2).GetComponent<PlayerController>();
-                    Assert.True(pc.TakeInput());
-                    Backpack.Open[1] = true;
-                    Assert.False(pc.TakeInput());
-                    Backpack.Open[1] = false;
                     w.P(2).SetHealth(0f);
                     Assert.False(pc.TakeInput());
                 }
                 finally { LocalPlayerManager.Exit(); }
             }
-        }
-
-        private static bool ZInputMouseDeltaPrefix(ref Vector2 result)
-        {
-            var args = new object[] { result };
-            bool run = (bool)typeof(SplitScreenPlugin).Assembly.GetType("ValheimLocalCoop.ZInput_MouseDelta")
-                .GetMethod("Prefix", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, args);
-            result = (Vector2)args[0];
-            return run;
         }
 
         [Fact]

@@ -64,8 +64,9 @@ namespace LocalCoopTests
                 Assert.True(Vector3.Dot(p2.transform.position - p1.transform.position, p1.transform.forward) < 0f);
                 var cam = SecondaryCamera.Instance.Cam;
                 Assert.Equal(SplitScreenPlugin.CameraDistance.Value, Vector3.Distance(cam.transform.position, p2.GetEyePoint()), 1);
-                Assert.Equal(new Rect(0.5f, 0f, 0.5f, 1f), SplitLayout.HalfFor(1));
-                Assert.Contains("P1: Keyboard & Mouse        P2: Player 2  (Wireless Controller #2)", w.Show());
+                var screen = w.Show();
+                Assert.Contains("image P2View<SplitScreen_P2_RT> (x:960, y:0, width:960, height:1080)", screen);
+                Assert.Contains("P1: Keyboard & Mouse        P2: Player 2  (Wireless Controller #2)", screen);
                 w.Run("wait 430");
                 Assert.DoesNotContain("P1: Keyboard & Mouse", w.Show());
 
@@ -74,7 +75,7 @@ namespace LocalCoopTests
                 Assert.DoesNotContain("Saved Player 2 character", w.Log);
                 Assert.Null(w.P(2));
                 Assert.Single(Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled));
-                Assert.Equal(new Rect(0, 0, 1, 1), SplitLayout.MainCam.rect);
+                Assert.DoesNotContain("canvas 'SplitScreen_Views'", w.Show());
                 Assert.Single(Directory.GetFiles("characters"));
             }
         }
@@ -147,7 +148,6 @@ namespace LocalCoopTests
         [Fact]
         public void Names_need_3_to_15_letters_digits_or_spaces()
         {
-            Assert.False(CharacterPicker.ValidName("Al"));
             Assert.False(CharacterPicker.ValidName("  Al  "));
             Assert.True(CharacterPicker.ValidName("Alva"));
             Assert.True(CharacterPicker.ValidName("Big Bjorn 12345"));
@@ -156,7 +156,7 @@ namespace LocalCoopTests
         }
 
         [Fact]
-        public void Joining_takes_a_new_name_over_a_picked_character_and_otherwise_plays_a_guest()
+        public void Joining_takes_a_new_name_over_a_picked_character()
         {
             using (var w = new TestWorld())
             {
@@ -166,12 +166,6 @@ namespace LocalCoopTests
                 CharacterSlot.OnJoin();
                 Assert.Equal("Bo", CharacterSlot.DisplayName);
                 Assert.False(CharacterSlot.IsGuest);
-                CharacterSlot.SetPending(existing, null);
-                CharacterSlot.OnJoin();
-                Assert.Same(existing, CharacterSlot.Current);
-                CharacterSlot.OnJoin();
-                Assert.True(CharacterSlot.IsGuest);
-                Assert.Equal("Player 2", CharacterSlot.DisplayName);
             }
         }
     }

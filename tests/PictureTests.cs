@@ -70,9 +70,12 @@ namespace LocalCoopTests
                 SplitScreenPlugin.Player2Hud.Value = P2HudMode.Simple;
                 w.Run(Scripts.JoinGuest);
                 w.P(2).SetHealth(42f);
+                w.P(2).GetInventory().RemoveItem("$item_wood", 7);
                 w.Run("wait 2");
                 var screen = w.Show();
                 Assert.Contains("imgui label (x:980, y:1016, width:280, height:22) \"42 / 100\"", screen);
+                Assert.Contains("imgui texture (x:982, y:1018, width:115.92, height:18)", screen);   // the health bar's fill: 42 %
+                Assert.Contains("imgui label (x:1142, y:20, width:50, height:50) \"13\"", screen);  // his wood in the hotbar row
                 Assert.Contains("\"PLAYER 2\"", screen);
                 Assert.DoesNotContain("HudMirrorCam", screen);
             }
