@@ -173,8 +173,8 @@ namespace ValheimLocalCoop
             }
 
             // Outside a running world, any device selection still in progress is cancelled, the
-            // second player is removed and the setup panel and banner are hidden. Nothing below this point runs until both singletons exist
-            // again.
+            // second player is removed and the setup panel and banner are hidden. Nothing below
+            // this point runs until both singletons exist again.
             if (Game.instance == null || ZNetScene.instance == null)
             {
                 DevicePicker.Cancel();
