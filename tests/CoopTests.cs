@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using BepInEx;
 using UnityEngine;
 using ValheimLocalCoop;
 using Xunit;
@@ -108,7 +107,7 @@ namespace LocalCoopTests
                 Assert.DoesNotContain("APPEARANCE  -  PLAYER 2", w.Show());
 
                 Costume.Set(w.P(2), 9, "Alva");
-                var file = File.ReadAllText(Path.Combine(Paths.ConfigPath, "dev.example.valheim.localcoop.costumes.txt"));
+                var file = File.ReadAllText(TestWorld.Costumes);
                 Assert.Contains("Alva", file);
                 w.Run("F10\nwait 3\nF10\nwait 30\nSpace\nwait 30\npad1:A\nwait 10\npad1:Down\nwait 3\npad1:A\nwait 10");
                 Assert.Equal("Alva", w.P(2).GetPlayerName());

@@ -13,7 +13,8 @@ namespace LocalCoopTests
     public sealed class TestWorld : IDisposable
     {
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "localcoop-tests-" + Environment.ProcessId);
-        private static readonly string Costumes = Path.Combine("BepInEx", "config", "dev.example.valheim.localcoop.costumes.txt");
+        /// <summary>The plugin's costumes file in the game folder's config.</summary>
+        public static string Costumes { get { return Path.Combine(BepInEx.Paths.ConfigPath, "dev.example.valheim.localcoop.costumes.txt"); } }
         public readonly Host Host = new Host();
 
         public TestWorld(bool keepCharacters = false)
