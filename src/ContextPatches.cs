@@ -112,7 +112,7 @@ internal static class TakeInputPatch
 
         // The shared-inventory case below applies only with one shared widget and inside Player
         // 1's context.
-        if (__result || DevicePicker.Active || !LocalPlayerManager.Joined || LocalPlayerManager.Depth == 0
+        if (__result || DevicePicker.Active || CharacterPicker.Active || !LocalPlayerManager.Joined || LocalPlayerManager.Depth == 0
             || LocalPlayerManager.ActiveSlot != 0 || Backpack.Open[0] || InvClone.Active) return;
 
         // Likewise, Player 2 owning the shared inventory widget leaves Player 1's input on.

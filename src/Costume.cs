@@ -203,9 +203,9 @@ namespace ValheimLocalCoop {
 
         public static void LoadFor(Player p, string owner) {
             if (p == null || string.IsNullOrEmpty(owner)) return;
-            // Only positive stored choices are applied; 0 or a negative value leaves the player
-            // without a costume.
-            if (ReadAll().TryGetValue(owner, out var v) && v > 0) Set(p, v, null);
+            // Only stored choices among the options are applied; 0, a negative value or one past
+            // the options leaves the player without a costume.
+            if (ReadAll().TryGetValue(owner, out var v) && v > 0 && v < Options.Length) Set(p, v, null);
         }
     }
 }

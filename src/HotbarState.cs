@@ -182,15 +182,15 @@ internal static class HotbarState
             foreach (var pair in bars)
             {
                 var bar = pair.Key;
-                if (!bar) continue;
+                // With no earlier swap to P2 there is nothing of P1's to restore and the live
+                // values and lists are P1's own, so the bar is left alone.
+                if (!bar || !_p1Lists.ContainsKey(bar)) continue;
                 SaveValues(bar, _p2);
                 LoadValues(bar, _p1);
                 // Retire what is showing now, and put back only P1's own
                 // entries.
                 var p2Now = CurrentLists(bar);
                 _p2Lists[bar] = p2Now;
-                // With no earlier swap to P2 there is nothing of P1's to restore, so visibility
-                // and lists are left alone.
                 if (_p1Lists.TryGetValue(bar, out var p1Els))
                 {
                     foreach (var item in (IList)p2Now) SetShown(bar, item, false);

@@ -129,6 +129,8 @@ namespace ValheimLocalCoop
                         if (title == null || t.fontSize > title.fontSize) title = t;
                         if (small == null || t.fontSize < small.fontSize) small = t;
                     }
+                    if (title != null) { TitleFont = title.font; TitleMat = title.fontSharedMaterial; TitleColor = title.color; got.Add("title"); }
+                    if (small != null) { Font = small.font; FontMat = small.fontSharedMaterial; TextColor = small.color; got.Add("text"); }
                 }
 
                 // TAB: a real category button of that window; the visible plate may be a child of it.

@@ -360,10 +360,10 @@ internal static class RadialCopy
         if (_origGroup != null)
         {
             _origGroup.alpha = 1f; // never leave the original's wheel hidden
-            if (_origGroupAdded) UnityEngine.Object.Destroy(_origGroup);
+            if (_origGroupAdded) UnityEngine.Object.DestroyImmediate(_origGroup);
         }
         foreach (var g in _shared) if (g != null) g.alpha = 1f;
-        foreach (var g in _sharedAdded) if (g != null) UnityEngine.Object.Destroy(g);
+        foreach (var g in _sharedAdded) if (g != null) UnityEngine.Object.DestroyImmediate(g);
         _shared.Clear(); _sharedAdded.Clear();
         // The static field is pointed back at the original so the game keeps a live wheel after
         // the copy is gone.

@@ -113,7 +113,7 @@ namespace ValheimLocalCoop
             foreach (CanvasGroup g in _groups)
                 if (g != null) g.alpha = 1f;
             foreach (CanvasGroup g in _addedGroups)
-                if (g != null) Object.Destroy(g);
+                if (g != null) Object.DestroyImmediate(g);
             foreach (HalfWrap w in _wraps) w.Unwrap();
             _menus.Clear();
             _groups.Clear();

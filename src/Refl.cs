@@ -101,7 +101,7 @@ namespace ValheimLocalCoop
             var asC = el as Component;
             if (asC != null) return asC.gameObject;
             var f = FieldOrType(el.GetType(), "m_go", typeof(GameObject));
-            if (f != null) return f.GetValue(el) as GameObject;
+            if (f != null && f.GetValue(el) is GameObject g) return g;
             // A field that holds a RectTransform or another component is resolved to its
             // gameObject.
             f = FieldOrType(el.GetType(), "m_go", typeof(RectTransform)) ?? FieldOrType(el.GetType(), "m_go", typeof(Component));

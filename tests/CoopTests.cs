@@ -118,6 +118,12 @@ namespace LocalCoopTests
                 w.Run("wait 2");
                 Assert.Equal(1, Costume.Get(w.P(1)));                         // Player 1's costume is put back when the game starts again
             }
+            File.WriteAllText(TestWorld.Costumes, "Ragnar=99");
+            using (var w = new TestWorld(keepCharacters: true))
+            {
+                w.Run("wait 2");
+                Assert.Equal(0, Costume.Get(w.P(1)));                         // a stored id past the options puts on no costume
+            }
         }
 
         [Fact]
