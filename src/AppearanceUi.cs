@@ -47,7 +47,7 @@ namespace ValheimLocalCoop {
         }
 
         /// <summary>The hotkey toggles the KBM slot's panel, with shift held the other slot's.
-        /// A pad toggles its own player's panel with two d-pad buttons held together.</summary>
+        /// A pad toggles its own player's panel with both stick buttons (L3 and R3) held together.</summary>
         public static void Update() {
             if (!LocalPlayerManager.Joined) return;
             try {
@@ -68,8 +68,8 @@ namespace ValheimLocalCoop {
                 var pad = Pads.Cur(pi);
                 // Both buttons must be held, and one must have just gone down, so the panel
                 // toggles once per press rather than every frame.
-                if (pad.Has(64) && pad.Has(128)
-                    && (Pads.Down(pi, 64) || Pads.Down(pi, 128))) Toggle(s);
+                if (pad.Has(Pads.L3) && pad.Has(Pads.R3)
+                    && (Pads.Down(pi, Pads.L3) || Pads.Down(pi, Pads.R3))) Toggle(s);
             }
         }
 

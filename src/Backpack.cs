@@ -146,8 +146,8 @@ namespace ValheimLocalCoop
                 var snap = Pads.Cur(pad);
 
                 // D-pad / left stick moves the cursor, autorepeating while held.
-                int dx = snap.Has(8) || snap.LX > 0.5f ? 1 : snap.Has(4) || snap.LX < -0.5f ? -1 : 0;
-                int dy = snap.Has(2) || snap.LY < -0.5f ? 1 : snap.Has(1) || snap.LY > 0.5f ? -1 : 0;
+                int dx = snap.Has(Pads.RIGHT) || snap.LX > 0.5f ? 1 : snap.Has(Pads.LEFT) || snap.LX < -0.5f ? -1 : 0;
+                int dy = snap.Has(Pads.DOWN) || snap.LY < -0.5f ? 1 : snap.Has(Pads.UP) || snap.LY > 0.5f ? -1 : 0;
                 // Letting go resets the repeat, so the next press moves at once.
                 if (dx == 0 && dy == 0) { _navHeld[s] = false; _navNext[s] = 0f; }
                 else if (Time.unscaledTime >= _navNext[s])
@@ -160,11 +160,10 @@ namespace ValheimLocalCoop
                     _navHeld[s] = true;
                 }
 
-                // Pads.Down takes button bit masks. The trailing comments name each button.
-                if (Pads.Down(pad, 4096)) UseSel(s);    // A
-                if (Pads.Down(pad, 16384)) DropSel(s);  // X
-                if (Pads.Down(pad, 512) || Pads.Down(pad, 256)) PickPlace(s);  // RB/LB
-                if (Pads.Down(pad, 8192)) Close(s);     // B
+                if (Pads.Down(pad, Pads.A)) UseSel(s);
+                if (Pads.Down(pad, Pads.X)) DropSel(s);
+                if (Pads.Down(pad, Pads.RB) || Pads.Down(pad, Pads.LB)) PickPlace(s);
+                if (Pads.Down(pad, Pads.B)) Close(s);
             }
         }
 

@@ -17,9 +17,9 @@ namespace ValheimLocalCoop
         public static int Bypass;
 
         // Gamepad button bits as read by Pads.Snapshot.Has.
-        const int DpadUp = 0x0001, DpadDown = 0x0002, DpadLeft = 0x0004, DpadRight = 0x0008,
-            StartBtn = 0x0010, BackBtn = 0x0020, LeftThumb = 0x0040, RightThumb = 0x0080,
-            LeftShoulder = 0x0100, RightShoulder = 0x0200, BtnA = 0x1000, BtnB = 0x2000, BtnX = 0x4000, BtnY = 0x8000;
+        const int DpadUp = Pads.UP, DpadDown = Pads.DOWN, DpadLeft = Pads.LEFT, DpadRight = Pads.RIGHT,
+            StartBtn = Pads.START, BackBtn = Pads.BACK, LeftThumb = Pads.L3, RightThumb = Pads.R3,
+            LeftShoulder = Pads.LB, RightShoulder = Pads.RB, BtnA = Pads.A, BtnB = Pads.B, BtnX = Pads.X, BtnY = Pads.Y;
 
         /// <summary>
         /// The sentinels mean "not held" (Start below zero), "no press yet" (LastPress far in the

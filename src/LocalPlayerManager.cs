@@ -14,8 +14,8 @@ internal static class LocalPlayerManager
 {
     public const int MaxLocal = 2;
 
-    public static readonly Player[] Players = new Player[2];
-    public static readonly PlayerController[] Controllers = new PlayerController[2];
+    public static readonly Player[] Players = new Player[MaxLocal];
+    public static readonly PlayerController[] Controllers = new PlayerController[MaxLocal];
     public static bool Joined;
 
     /// <summary>Slot (0 or 1) that owns the shared inventory widget.</summary>
@@ -204,7 +204,7 @@ internal static class LocalPlayerManager
         // Query this pad only, so another pad's press does not count for this slot.
         if (GameBindings.TryQuery("GetButtonDown", "JoyInventory", pad, out bool b) && b) return true;
         // If the bound button was not pressed, the raw pad bit is checked as a fallback.
-        return Pads.Down(pad, 0x8000);
+        return Pads.Down(pad, Pads.Y);
     }
 
     // --- worldwide state --------------------------------------------------------------------------------------

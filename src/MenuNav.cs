@@ -33,8 +33,8 @@ namespace ValheimLocalCoop
 
         internal class OwnerInput : BaseInput
         {
-            private const int DpadUp = 0x0001, DpadDown = 0x0002, DpadLeft = 0x0004, DpadRight = 0x0008;
-            private const int ButtonA = 0x1000, ButtonB = 0x2000;
+            private const int DpadUp = Pads.UP, DpadDown = Pads.DOWN, DpadLeft = Pads.LEFT, DpadRight = Pads.RIGHT;
+            private const int ButtonA = Pads.A, ButtonB = Pads.B;
 
             public int Owner;
             private bool PadOwner(out int pad)

@@ -550,8 +550,8 @@ internal static class P2Build
         // Pad players switch tabs with the shoulder buttons; keyboard players use Q and E.
         if (!kbm && pi >= 0)
         {
-            catPrev = Pads.Down(pi, 256);   // left shoulder
-            catNext = Pads.Down(pi, 512);   // right shoulder
+            catPrev = Pads.Down(pi, Pads.LB);
+            catNext = Pads.Down(pi, Pads.RB);
         }
         else
         {

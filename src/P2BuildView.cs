@@ -25,7 +25,7 @@ internal static class P2BuildView
     /// <summary>
     /// Grid is eight columns wide: 8 * 92 + 2 * 22 = 780 units.
     /// </summary>
-    static float Width => 8 * Cell + 2 * Pad;
+    static float Width => P2Build.Cols * Cell + 2 * Pad;
 
     /// The game panel skin where Valheim has one, ours where not.
     static void Build()
@@ -64,7 +64,7 @@ internal static class P2BuildView
         // Cells are added row by row, so list index i is row i / 8, column i % 8; Show relies on
         // that order.
         for (int r = 0; r < Rows; r++)
-            for (int c = 0; c < 8; c++)
+            for (int c = 0; c < P2Build.Cols; c++)
             {
                 var card = VUi.Node("Slot", _root);
                 VUi.Place(card, Pad + c * Cell + 3, gridTop + r * Cell + 3, Cell - 6, Cell - 6);
@@ -168,16 +168,16 @@ internal static class P2BuildView
 
         // Row of the selected piece; the scroll moves only enough to keep that row among the five
         // shown.
-        int top = sel / 8;
+        int top = sel / P2Build.Cols;
         if (top < _scroll) _scroll = top;
         if (top >= _scroll + Rows) _scroll = top - Rows + 1;
         // a short category doesn't scroll: anchor it to the top of the panel
-        if (pieces.Count <= Rows * 8) _scroll = 0;
+        if (pieces.Count <= Rows * P2Build.Cols) _scroll = 0;
 
         for (int i = 0; i < _cellBg.Count; i++)
         {
             // The window starts at row _scroll, so cell i shows piece _scroll * 8 + i.
-            int idx = _scroll * 8 + i;
+            int idx = _scroll * P2Build.Cols + i;
             bool used = idx < pieces.Count;
             _cellBg[i].gameObject.SetActive(used);
             if (!used) continue;

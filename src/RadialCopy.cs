@@ -46,7 +46,7 @@ internal static class RadialCopy
                 if (pad < 0 || DeviceMap.IsKbm(d)) { _r3Held[d] = 0f; continue; }
                 // A held stick press counts only after 0.2 s of unscaled time, so a brief tap does
                 // not take over the wheel.
-                if (Pads.Cur(pad).Has(128))
+                if (Pads.Cur(pad).Has(Pads.R3))
                 { _r3Held[d] += UnityEngine.Time.unscaledDeltaTime; if (_r3Held[d] >= 0.2f) LastOwner = d; }
                 else _r3Held[d] = 0f;
             }

@@ -130,7 +130,7 @@ namespace ValheimLocalCoop
                 try { _harmony.CreateClassProcessor(t).Patch(); }
                 catch (Exception e) { Log.LogError("Patch class failed: " + t.Name + " -> " + e.Message); }
             }
-            Log.LogInfo("Valheim Local Co-op " + Version + " loaded.");
+            Log.LogInfo(Name + " " + Version + " loaded.");
         }
 
         private void OnDestroy()

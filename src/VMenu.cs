@@ -59,14 +59,14 @@ namespace ValheimLocalCoop
         /// Button bits tested against Pads snapshots and edge reads; Has checks a held bit, Down a
         /// fresh press.
         /// </summary>
-        const int PadDpadUp = 0x0001;
-        const int PadDpadDown = 0x0002;
-        const int PadDpadLeft = 0x0004;
-        const int PadDpadRight = 0x0008;
-        const int PadStart = 0x0010;
-        const int PadSouth = 0x1000;
-        const int PadEast = 0x2000;
-        const int PadWest = 0x4000;
+        const int PadDpadUp = Pads.UP;
+        const int PadDpadDown = Pads.DOWN;
+        const int PadDpadLeft = Pads.LEFT;
+        const int PadDpadRight = Pads.RIGHT;
+        const int PadStart = Pads.START;
+        const int PadSouth = Pads.A;
+        const int PadEast = Pads.B;
+        const int PadWest = Pads.X;
 
         /// <summary>The local slot that has the keyboard, or -1 when nobody does.</summary>
         public static int KbmSlot
@@ -373,7 +373,7 @@ namespace ValheimLocalCoop
         public static void Dump()
         {
             var log = SplitScreenPlugin.Log;
-            log.LogInfo("===== SPLITSCREEN DIAGNOSTICS BEGIN (v1.0.16) =====");
+            log.LogInfo("===== SPLITSCREEN DIAGNOSTICS BEGIN (v" + SplitScreenPlugin.Version + ") =====");
             // Each dump clears the seen set so the spy logs every distinct call again afterwards.
             _seen.Clear();
             try
