@@ -192,8 +192,7 @@ namespace ValheimLocalCoop
             if (!LocalPlayerManager.Joined || __instance == null) return;
             try
             {
-                var a = __instance.GetComponent<AudioSource>();
-                AudioProxy.Consider(a);
+                AudioProxy.Consider(__instance.GetComponent<AudioSource>());
             }
             catch { }
         }

@@ -58,8 +58,7 @@ namespace ValheimLocalCoop
             }
             else
             {
-                Dev p1d = PadAt(SplitScreenPlugin.Pad1Index.Value);
-                Slot[0] = p1d;
+                Slot[0] = PadAt(SplitScreenPlugin.Pad1Index.Value);
                 Dev p2 = PadAt(SplitScreenPlugin.Pad2Index.Value);
                 // Ids are compared only when both are real pads. A None or default Dev also has Id
                 // 0, which could otherwise look equal to pad 0.

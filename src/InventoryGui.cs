@@ -37,8 +37,8 @@ namespace ValheimLocalCoop
             {
                 // The backing field takes precedence; the property setter is only tried when no
                 // field matches. Any failure is swallowed and the instance stays as it was.
-                if (_instField != null) _instField.SetValue((object)null, g);
-                else if (_instSetter != null) { _arg[0] = g; _instSetter.Invoke((object)null, _arg); }
+                if (_instField != null) _instField.SetValue(null, g);
+                else if (_instSetter != null) { _arg[0] = g; _instSetter.Invoke(null, _arg); }
             }
             catch { }
         }

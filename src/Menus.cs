@@ -64,8 +64,7 @@ namespace ValheimLocalCoop
         {
             FieldInfo f = o == null ? null : Refl.Field(o.GetType(), name);
             object v = f != null ? f.GetValue(o) : null;
-            GameObject go = v as GameObject ?? (v is Component ? ((Component)v).gameObject : null);
-            return go;
+            return v as GameObject ?? (v is Component ? ((Component)v).gameObject : null);
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ internal static class P2BuildView
     static void Build()
     {
         // Builds once; later calls reuse the same objects until Destroy clears them.
-        if ((Object)_root != (Object)null) return;
+        if (_root != null) return;
         BuildTheme.Harvest();
         VUi.Ensure();
 
@@ -204,7 +204,7 @@ internal static class P2BuildView
 
     public static void Hide()
     {
-        if ((Object)_root != (Object)null && _root.gameObject.activeSelf)
+        if (_root != null && _root.gameObject.activeSelf)
             _root.gameObject.SetActive(false);
     }
 
@@ -212,12 +212,12 @@ internal static class P2BuildView
     public static void Hint(Piece cur, string costs)
     {
         // A null piece only hides the hint; the panel is built on first real use.
-        if ((Object)cur == (Object)null)
+        if (cur == null)
         {
-            if ((Object)_hint != (Object)null && _hint.gameObject.activeSelf) _hint.gameObject.SetActive(false);
+            if (_hint != null && _hint.gameObject.activeSelf) _hint.gameObject.SetActive(false);
             return;
         }
-        if ((Object)_hint == (Object)null)
+        if (_hint == null)
         {
             BuildTheme.Harvest();
             VUi.Ensure();
@@ -244,8 +244,8 @@ internal static class P2BuildView
 
     public static void Destroy()
     {
-        if ((Object)_root != (Object)null) Object.Destroy(_root.gameObject);
-        if ((Object)_hint != (Object)null) Object.Destroy(_hint.gameObject);
+        if (_root != null) Object.Destroy(_root.gameObject);
+        if (_hint != null) Object.Destroy(_hint.gameObject);
         // Static lists must be emptied too, or the next Build would append a second set and Show
         // would index stale cells.
         _root = null; _hint = null; _scroll = 0;

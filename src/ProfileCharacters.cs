@@ -75,8 +75,7 @@ static class Profiles
         catch { }
         // Compared by file name; if P1's profile can't be read, p1 stays "" and nothing is
         // excluded unless a file name is also empty.
-        var result = GetAll().Where(p => File(p) != p1).ToList();
-        return result;
+        return GetAll().Where(p => File(p) != p1).ToList();
     }
 
     public static PlayerProfile Create(string name, bool quiet = false)

@@ -422,7 +422,7 @@ namespace ValheimLocalCoop
                     // startup code sees the copied values, not the defaults.
                     _go = new UnityEngine.GameObject("ClutterSystem_P2"); _go.SetActive(false);
                     Copy = _go.AddComponent(cs);
-                    SecondaryCamera.CopySerializedFields(orig, Copy as Component);
+                    SecondaryCamera.CopySerializedFields(orig, Copy);
                     _go.SetActive(true);
                 }
             }
