@@ -38,7 +38,7 @@ namespace ValheimLocalCoop
         /// The backpack scales by full screen height, with a floor of 0.6, unlike the HUD, which
         /// scales by its viewport.
         /// </summary>
-        private static float S
+        private static float Scale
         {
             get { return Mathf.Max(0.6f, Screen.height / 1080f); }
         }
@@ -54,8 +54,8 @@ namespace ValheimLocalCoop
             if (_win[s].width <= 0f)
             {
                 var inv = p.GetInventory();
-                float w = inv.GetWidth() * 64f * S + 40f * S;
-                float h = inv.GetHeight() * 64f * S + 150f * S;
+                float w = inv.GetWidth() * 64f * Scale + 40f * Scale;
+                float h = inv.GetHeight() * 64f * Scale + 150f * Scale;
                 var vp = SplitLayout.ViewportFor(s);
                 // Viewport y is flipped into GUI coordinates, as in the HUD, before the window is
                 // centred in the player's view.
@@ -195,7 +195,7 @@ namespace ValheimLocalCoop
             var p = LocalPlayerManager.Players[s];
             if (p == null) return;
             var inv = p.GetInventory();
-            float k = S;
+            float k = Scale;
             if (_small == null)
             {
                 _small = new GUIStyle(GUI.skin.label) { richText = true, wordWrap = true };

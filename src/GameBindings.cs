@@ -18,9 +18,9 @@ namespace ValheimLocalCoop
         /// </summary>
         private static readonly Dictionary<string, List<string>> _paths = new Dictionary<string, List<string>>();
         private static readonly Dictionary<string, List<ButtonControl>> _controls = new Dictionary<string, List<ButtonControl>>();
-        private static readonly Dictionary<ButtonControl, St> _state = new Dictionary<ButtonControl, St>();
+        private static readonly Dictionary<ButtonControl, ButtonState> _state = new Dictionary<ButtonControl, ButtonState>();
 
-        private class St
+        private class ButtonState
         {
             public bool Now, Prev;
             public int PollFrame = -1, DownFrame = -1, UpFrame = -1;
@@ -191,14 +191,14 @@ namespace ValheimLocalCoop
             return list;
         }
 
-        private static St Poll(ButtonControl c)
+        private static ButtonState Poll(ButtonControl c)
         {
-            St s;
+            ButtonState s;
             // A control whose device was removed reads as released; polling marks the
             // cache as dead so the lookups are rebuilt.
             if (!Alive(c))
             {
-                if (!_state.TryGetValue(c, out s)) s = new St();
+                if (!_state.TryGetValue(c, out s)) s = new ButtonState();
                 s.Now = false;
                 s.PollFrame = Time.frameCount;
                 _dead = true;
@@ -206,7 +206,7 @@ namespace ValheimLocalCoop
             }
             if (!_state.TryGetValue(c, out s))
             {
-                s = new St();
+                s = new ButtonState();
                 // On first sight, Prev is set equal to Now. A button already held at that moment
                 // therefore does not report a press.
                 s.Now = s.Prev = c.isPressed;

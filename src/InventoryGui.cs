@@ -303,7 +303,7 @@ namespace ValheimLocalCoop
     /// stays the registered instance.</summary>
     internal class UiCopy
     {
-        public readonly Type T;
+        public readonly Type ComponentType;
         public Component Orig;
         public Component Copy;
         private UnityEngine.GameObject _root;
@@ -317,7 +317,7 @@ namespace ValheimLocalCoop
 
         public UiCopy(Type t)
         {
-            T = t;
+            ComponentType = t;
             if (t == null) return;
             _field = Refl.Field(t, "m_instance")
                      ?? Refl.Field(t, "<instance>k__BackingField")
@@ -358,7 +358,7 @@ namespace ValheimLocalCoop
             Destroy();
             // A copy is pointless without a way to write the instance, because the copy could
             // never be swapped in for Player 2.
-            if (T == null || (_field == null && _setter == null)) return false;
+            if (ComponentType == null || (_field == null && _setter == null)) return false;
             Component orig = GetInstance();
             if (orig == null) return false;
 
@@ -373,13 +373,13 @@ namespace ValheimLocalCoop
             }
             catch (Exception ex)
             {
-                SplitScreenPlugin.Log.LogError(T.Name + " copy failed: " + ex.Message);
+                SplitScreenPlugin.Log.LogError(ComponentType.Name + " copy failed: " + ex.Message);
             }
             finally { _snap.Restore(); }
             if (copy == null) return false;
 
             copy.name = host.name + "_P2";
-            Component c2 = copy.GetComponentInChildren(T, true);
+            Component c2 = copy.GetComponentInChildren(ComponentType, true);
             if (c2 == null)
             {
                 UnityEngine.Object.DestroyImmediate(copy);
@@ -391,7 +391,7 @@ namespace ValheimLocalCoop
             Copy = c2;
             _root = copy;
             _restoreFrames = 3;
-            SplitScreenPlugin.Log.LogInfo(T.Name + " copy for Player 2 created ('" + copy.name + "').");
+            SplitScreenPlugin.Log.LogInfo(ComponentType.Name + " copy for Player 2 created ('" + copy.name + "').");
             return true;
         }
 
@@ -424,7 +424,7 @@ namespace ValheimLocalCoop
     {
         public static void Create()
         {
-            if (Ui.T != null) Ui.Create();
+            if (Ui.ComponentType != null) Ui.Create();
             else SplitScreenPlugin.Log.LogWarning("EnemyHud type not found.");
         }
 

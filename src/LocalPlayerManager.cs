@@ -46,7 +46,7 @@ internal static class LocalPlayerManager
         public Vector3 Pos;
         public Quaternion Rot;
         public bool InvSwapped;   public InventoryGui Inv;
-        public bool EhSwapped;    public Component Eh;
+        public bool NameplatesSwapped; public Component Nameplates;
         public bool GrassSwapped; public Component Grass;
         public object[] RadialPrev;
         public bool RefSaved;     public Vector3 Ref;
@@ -71,7 +71,7 @@ internal static class LocalPlayerManager
         }
 
         var ui = NameplateCopy.Ui;
-        if (ui.Active) { c.EhSwapped = true; c.Eh = ui.GetInstance(); ui.SetInstance(slot == 1 ? ui.Copy : ui.Orig); }
+        if (ui.Active) { c.NameplatesSwapped = true; c.Nameplates = ui.GetInstance(); ui.SetInstance(slot == 1 ? ui.Copy : ui.Orig); }
 
         if (GrassCopy.Active) { c.GrassSwapped = true; c.Grass = GrassCopy.GetInstance(); GrassCopy.SetInstance(slot == 1 ? GrassCopy.Copy : GrassCopy.Orig); }
 
@@ -111,7 +111,7 @@ internal static class LocalPlayerManager
         // true null is stored in its place.
         Player.m_localPlayer = c.Player != null ? c.Player : null;
         if (c.InvSwapped) InvClone.SetInstance(c.Inv);
-        if (c.EhSwapped) NameplateCopy.Ui.SetInstance(c.Eh);
+        if (c.NameplatesSwapped) NameplateCopy.Ui.SetInstance(c.Nameplates);
         if (c.GrassSwapped) GrassCopy.SetInstance(c.Grass);
         if (c.RadialPrev != null) RadialCopy.Restore(c.RadialPrev);
         if (c.PoseSwapped && GameCamera.instance != null) GameCamera.instance.transform.SetPositionAndRotation(c.Pos, c.Rot);

@@ -468,8 +468,8 @@ internal static class P2Build
         {
             // Call the Piece overload first; fall back to the grid-position one
             // for versions without it.
-            MethodInfo sspPlayer = typeof(Player).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(x => x.Name == "SetSelectedPiece" && x.GetParameters().Length == 1 && x.GetParameters()[0].ParameterType == typeof(Piece));
-            if (sspPlayer != null) { sspPlayer.Invoke(p2, new object[]{pc});
+            MethodInfo setSelectedPiece = typeof(Player).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(x => x.Name == "SetSelectedPiece" && x.GetParameters().Length == 1 && x.GetParameters()[0].ParameterType == typeof(Piece));
+            if (setSelectedPiece != null) { setSelectedPiece.Invoke(p2, new object[]{pc});
             }
             else
             {

@@ -44,7 +44,7 @@ internal static class PointerFix
 }
 
 [HarmonyPatch]
-internal static class PointerPatchV2
+internal static class PointerPatchVector2
 {
     /// <summary>
     /// Without a matching method the patch class is skipped instead of failing to apply.
@@ -55,7 +55,7 @@ internal static class PointerPatchV2
 }
 
 [HarmonyPatch]
-internal static class PointerPatchV3
+internal static class PointerPatchVector3
 {
     private static bool Prepare() => PointerFix.Targets(typeof(Vector3)).Any();
     private static IEnumerable<MethodBase> TargetMethods() => PointerFix.Targets(typeof(Vector3));

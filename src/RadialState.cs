@@ -58,7 +58,7 @@ namespace ValheimLocalCoop
                 Canvas c = Hud.instance.GetComponentInParent<Canvas>();
                 if (c != null) hudRoot = c.rootCanvas;
             }
-            var welded = new HashSet<Canvas>();
+            var wrapped = new HashSet<Canvas>();
             foreach (MonoBehaviour mb in Object.FindObjectsByType<MonoBehaviour>(
                 FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
@@ -93,7 +93,7 @@ namespace ValheimLocalCoop
                 }
                 // Only screen-space overlay root canvases that are not our own are wrapped, each once.
                 if (canvas.renderMode == RenderMode.ScreenSpaceOverlay
-                    && !canvas.name.StartsWith("SplitScreen") && welded.Add(canvas))
+                    && !canvas.name.StartsWith("SplitScreen") && wrapped.Add(canvas))
                 {
                     var wrap = new HalfWrap();
                     wrap.Wrap(canvas.transform as RectTransform, SplitLayout.ViewportFor(Owner), 1f);
@@ -207,10 +207,10 @@ namespace ValheimLocalCoop
                 else if (!p2 && LocalPlayerManager.Depth == 0)
                 { LocalPlayerManager.Enter(0); __state |= 1; }
                 // A keyboard/mouse owner drives the wheel through the virtual stick.
-                int ownr = p2 ? 1 : 0;
+                int owner = p2 ? 1 : 0;
                 // Each increment here is undone by the finalizer through bit 2.
                 if (SplitScreenPlugin.WheelMouse.Value == WheelMouseMode.VirtualStick
-                    && DeviceMap.IsKbm(ownr)) { WheelMouseState.Depth++; __state |= 2; }
+                    && DeviceMap.IsKbm(owner)) { WheelMouseState.Depth++; __state |= 2; }
                 return true;
             }
             string mname = __originalMethod.Name;
