@@ -220,7 +220,7 @@ namespace ValheimLocalCoop
             // off.
             Rt1.antiAliasing = Mathf.Max(1, QualitySettings.antiAliasing);
             Rt1.Create();
-            // step 2: Player 2 renders the whole world into RT1 (its aspect matches her half)
+            // Player 2 renders the whole world into RT1 (its aspect matches her half)
             p2Cam.rect = new Rect(0, 0, 1, 1);
             p2Cam.targetTexture = Rt1;
             if (_blitMat == null)
@@ -228,7 +228,7 @@ namespace ValheimLocalCoop
                 Shader sh = Shader.Find("Hidden/BlitCopy");
                 if (sh != null) _blitMat = new Material(sh);
             }
-            // step 3: BOTH players shown by our own quads - Player 1 from the game's picture,
+            // BOTH players shown by our own quads - Player 1 from the game's picture,
             // Player 2 from RT1, on an overlay canvas.
             _viewsGo = new GameObject("SplitScreen_Views", typeof(RectTransform));
             _viewsGo.layer = UiLayer;
